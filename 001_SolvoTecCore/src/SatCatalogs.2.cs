@@ -49,7 +49,7 @@ internal static class TaxCalculator
                 // value and the amount text, so the original strings are passed along with the
                 // parsed numbers.
                 var bounds = SatMath.ProductBounds(cantidad.Value, item.Cantidad, unitario.Value, item.ValorUnitario, SatMath.Scale(output));
-                if (importe < bounds.Min || importe > bounds.Max)
+                if (importe < bounds.Low || importe > bounds.High)
                     c.Add("SAT_AMOUNT_BOUNDS", p + ".importe", "Importe fuera de límites SAT según precisión de los operandos.", "CFDI40167");
             }
             if (descuentoLinea.HasValue && importe.HasValue)
@@ -179,7 +179,7 @@ internal static class TaxCalculator
                 {
                     var output_ = t.Importe ?? SatMath.Format(amount.Value, 6);
                     var tax = SatMath.TaxBounds(b.Value, t.Base, rate.Value, SatMath.Scale(output_));
-                    if (amount < tax.Min || amount > tax.Max) c.Add("SAT_TAX_AMOUNT", p + ".importe", "Impuesto fuera de límites SAT.", withheld ? "CFDI40186" : "CFDI40180");
+                    if (amount < tax.Low || amount > tax.High) c.Add("SAT_TAX_AMOUNT", p + ".importe", "Impuesto fuera de límites SAT.", withheld ? "CFDI40186" : "CFDI40180");
                     // Lines are kept only if this entry raised no new issue, and the errors
                     // captured before it are the baseline. A supplied Importe is kept exactly as
                     // written, so its own scale decides the bounds and the line output.

@@ -43,6 +43,9 @@ public sealed class SatCatalogs
         return new SatCatalogs(package ?? throw new InvalidDataException("Paquete SAT vacío."));
     }
 
+    /// <summary>Whether the loaded package covers Pagos 2.0 on the date: inside [SupportedFrom, AsOf].</summary>
+    public bool CoversPagos20(DateOnly date) => date >= SupportedFrom && date <= AsOf;
+
     /// <summary>An entry is active when <paramref name="date"/> falls inside [start, end).</summary>
     static bool Active(string? start, string? end, DateOnly date)
         => (start is null || date >= DateOnly.ParseExact(start, "yyyy-MM-dd", CultureInfo.InvariantCulture))

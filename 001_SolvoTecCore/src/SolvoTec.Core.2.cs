@@ -62,7 +62,7 @@ CheckParty(invoice.Emisor,"emisor",false,c);CheckParty(invoice.Receptor,"recepto
         if(invoice.Conceptos?.Any(x=>x?.ObjetoImp is "05" or "06" or "07" or "08")==true)pending.Add("Elegibilidad de supuestos especiales ObjetoImp 05 a 08");
         // The customs year is taken from the Mexico central time zone. An injected TimeProvider
         // lets tests fix "now".
-        TaxCalculation? calc=null;var currentYear=TimeZoneInfo.ConvertTime(clock?.GetUtcNow()??DateTimeOffset.UtcNow,TimeZoneInfo.FindSystemTimeZoneById("Central Standard Time (Mexico)")).Year;CustomsValidator.Validate(invoice,c,cat,currentYear);if(invoice.Conceptos?.Any(item=>item?.InformacionAduanera is {Count:>0})==true)pending.Add("Documentación de importación, venta de primera mano y supuestos de consolidación/rectificación no acreditados por validar el número de pedimento.");
+        CalculatedInvoice? calc=null;var currentYear=TimeZoneInfo.ConvertTime(clock?.GetUtcNow()??DateTimeOffset.UtcNow,TimeZoneInfo.FindSystemTimeZoneById("Central Standard Time (Mexico)")).Year;CustomsValidator.Validate(invoice,c,cat,currentYear);if(invoice.Conceptos?.Any(item=>item?.InformacionAduanera is {Count:>0})==true)pending.Add("Documentación de importación, venta de primera mano y supuestos de consolidación/rectificación no acreditados por validar el número de pedimento.");
         
         // Overflow from the tax calculation becomes a validation error instead of an exception.
         // The calculation is returned only when no errors were recorded.

@@ -44,12 +44,12 @@ public sealed class FinkokDemoClient : IFinkokDemoPac, ISandboxStampClient, IDis
     {
         // Checked before taking a slot, so missing credentials never reach the network.
         if (string.IsNullOrWhiteSpace(credentials.User) || string.IsNullOrWhiteSpace(credentials.Password))
-            return new("not-submitted", ErrorCode: "FINKOK_CREDENTIALS_MISSING");
+            return new("not-submitted", Code: "FINKOK_CREDENTIALS_MISSING");
         // Cancellation while waiting for a slot means nothing was sent, so the reply is
         // not-submitted; returning here also skips the finally, which must release only a slot
         // actually taken.
         try { await submissions.WaitAsync(ct); }
-        catch (OperationCanceledException) { return new("not-submitted", ErrorCode: "FINKOK_CANCELLED_BEFORE_SUBMIT"); }
+        catch (OperationCanceledException) { return new("not-submitted", Code: "FINKOK_CANCELLED_BEFORE_SUBMIT"); }
         try
         {
             var body = new XDocument(new XElement(Soap + "Envelope",
@@ -70,14 +70,14 @@ public sealed class FinkokDemoClient : IFinkokDemoPac, ISandboxStampClient, IDis
             // A non-success status is not a rejection: the service may still have stamped the
             // invoice.
             if (!response.IsSuccessStatusCode)
-                return new("outcome-unknown", status, ErrorCode: "FINKOK_HTTP_UNCERTAIN");
+                return new("outcome-unknown", status, Code: "FINKOK_HTTP_UNCERTAIN");
             string raw = await response.Content.ReadAsStringAsync(ct);
             using var reader = XmlReader.Create(new StringReader(raw),
                 new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 4_194_304 });
             var doc = XDocument.Load(reader);
             var rootBody = doc.Root?.Name == Soap + "Envelope" ? doc.Root.Element(Soap + "Body") : null;
             var result = rootBody?.Element(Ns + operation + "Response")?.Element(Ns + operation + "Result");
-            if (result is null) return new("outcome-unknown", status, ErrorCode: "FINKOK_SOAP_UNCERTAIN");
+            if (result is null) return new("outcome-unknown", status, Code: "FINKOK_SOAP_UNCERTAIN");
             static string? Child(XElement r, string name) => r.Element(Types + name)?.Value;
             var xmlB64 = Child(result, "xml");
             var uuid = Child(result, "UUID");
@@ -88,15 +88,15 @@ public sealed class FinkokDemoClient : IFinkokDemoPac, ISandboxStampClient, IDis
             var incidencias = result.Element(Types + "Incidencias")?.Elements(Types + "Incidencia").ToArray() ?? [];
             // Only the first incidencia's code decides the outcome.
             var code = incidencias.FirstOrDefault()?.Element(Types + "CodigoError")?.Value;
-            if (code == "307") return new("outcome-unknown", status, ErrorCode: "307", Uuid: uuid);
+            if (code == "307") return new("outcome-unknown", status, Code: "307", Uuid: uuid);
             if (code is { Length: <= 40 } && code.All(c => char.IsAsciiLetterOrDigit(c) || c == '_'))
-                return new("rejected", status, ErrorCode: code);
+                return new("rejected", status, Code: code);
             // Reached when a result came back with neither stamped XML nor a well-formed code.
-            return new("outcome-unknown", status, ErrorCode: "FINKOK_EMPTY_XML");
+            return new("outcome-unknown", status, Code: "FINKOK_EMPTY_XML");
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or XmlException or InvalidOperationException)
         {
-            return new("outcome-unknown", ErrorCode: "FINKOK_TRANSPORT_UNCERTAIN");
+            return new("outcome-unknown", Code: "FINKOK_TRANSPORT_UNCERTAIN");
         }
         finally { submissions.Release(); }
     }

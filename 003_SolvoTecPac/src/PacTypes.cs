@@ -7,8 +7,8 @@ public sealed record SwCredentials(string User, string Password);
 
 public sealed record PacReply(
     string Outcome,
-    int? HttpStatus,
-    string? Xml,
-    string? Uuid,
-    string? Code,
+    int? HttpStatus = null,
+    string? Xml = null,
+    string? Uuid = null,
+    string? Code = null,
     string? Detail = null);

@@ -261,4 +261,40 @@ public sealed class SwSandboxClient : ISandboxStampClient, IDisposable
         }
         catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException or JsonException or KeyNotFoundException or InvalidOperationException or ArgumentOutOfRangeException or XmlException or FormatException or OverflowException) { return Case("SW_SEARCH_UNAVAILABLE"); }
     }
+
+    public async Task<RecoveryReply> Recover(Guid uuid, CancellationToken ct)
+    {
+        try
+        {
+            await _submissions.WaitAsync(ct);
+            try
+            {
+                var bearer = await Token(ct);
+                if (bearer is null) return new RecoveryReply("outcome-unknown", null, null, null, "SW_AUTH_REJECTED");
+                using var request = new HttpRequestMessage(HttpMethod.Get, RecoveryOrigin + "/datawarehouse/v1/live/" + uuid.ToString("D"));
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
+                using var response = await _http.SendAsync(request, ct);
+                if (response.StatusCode == System.Net.HttpStatusCode.NotFound) return new RecoveryReply("not-found", null, null, null, "SW_RECOVERY_NOT_FOUND");
+                if (!response.IsSuccessStatusCode) return new RecoveryReply("outcome-unknown", null, null, null, "SW_RECOVERY_HTTP");
+                using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
+                var root = document.RootElement;
+                var record = root.GetProperty("status").GetString() == "success" && root.GetProperty("data").GetProperty("records") is { ValueKind: JsonValueKind.Array } found
+                    ? found.EnumerateArray().FirstOrDefault(r => r.TryGetProperty("uuid", out var id) && string.Equals(id.GetString(), uuid.ToString("D"), StringComparison.OrdinalIgnoreCase)) : default;
+                if (record.ValueKind != JsonValueKind.Object) return new RecoveryReply("not-found", null, null, null, "SW_RECOVERY_NOT_FOUND");
+                var statusSat = record.TryGetProperty("statusSAT", out var status) ? status.GetString() : null;
+                // Only an https address on the sandbox download host is followed; anything else is
+                // refused without downloading.
+                if (!Uri.TryCreate(record.TryGetProperty("urlXml", out var url) ? url.GetString() : null, UriKind.Absolute, out var source) || source.Scheme != Uri.UriSchemeHttps || source.Host != DownloadHost)
+                    return new RecoveryReply("refused", null, uuid.ToString("D"), statusSat, "SW_RECOVERY_URL_REFUSED");
+                using var download = await _http.GetAsync(source, ct);
+                if (!download.IsSuccessStatusCode) return new RecoveryReply("outcome-unknown", null, uuid.ToString("D"), statusSat, "SW_RECOVERY_DOWNLOAD");
+                var xml = await download.Content.ReadAsStringAsync(ct);
+                if (xml.Length > 4 * 1024 * 1024) return new RecoveryReply("outcome-unknown", null, uuid.ToString("D"), statusSat, "SW_RECOVERY_TOO_LARGE");
+                return new RecoveryReply("received", xml, uuid.ToString("D"), statusSat, null);
+            }
+            finally { _submissions.Release(); }
+        }
+        catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException or JsonException or KeyNotFoundException or InvalidOperationException)
+        { return new RecoveryReply("outcome-unknown", null, null, null, "SW_TRANSPORT_UNCERTAIN"); }
+    }
 }

@@ -47,7 +47,7 @@ public sealed class TestRecoveryService(
         // lookup and acquiring the reservation; a different local hash means another writer
         // replaced it.
         located = journal.Find(key);
-        if (located == null || located.Value.LocalHash != hash)
+        if (located == null || located.Value.submittedHash != hash)
             return Fault("lookup-invalid", "RECOVERY_JOURNAL_CHANGED", hash);
         (hash, submitted, previous, var createdAt) = located.Value;
         // A missing result or a pending submission younger than five minutes may still be in

@@ -32,7 +32,7 @@ public sealed class TestStampJournal
   try{return new FileStream(Path.Combine(root,hash+".reconcile.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}
   catch(IOException){return null;}
  }
- public void SaveRecovery(string hash,TestRecoveryResult report,string? xml)
+ public void SaveRecovery(string hash,TestRecoveryResult report,string? xml=null)
  {var stamp=DateTime.UtcNow.ToString("yyyyMMddTHHmmssfffffff")+"-"+Guid.NewGuid().ToString("N");
   if(xml is not null)File.WriteAllText(Path.Combine(root,hash+".recovered."+stamp+".xml"),xml,new System.Text.UTF8Encoding(false));
   File.WriteAllText(Path.Combine(root,hash+".recovery."+stamp+".json"),JsonSerializer.Serialize(report,JsonOptions));

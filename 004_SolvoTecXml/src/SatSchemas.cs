@@ -8,5 +8,3 @@ using System.Xml.Schema;
 /// Describes one schema file by name, URL and SHA-256 digest.
 /// </summary>
 public sealed record SchemaResource(string FileName, string Url, string Sha256);
-
-public sealed record XsdIssue(string Code, string Severity, string Message, int Line, int Position);

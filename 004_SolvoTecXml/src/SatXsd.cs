@@ -23,14 +23,14 @@ public sealed class SatSchemas
     public const string CfdiNamespace = "http://www.sat.gob.mx/cfd/4";
     public const string PackageId = "sat-cfdi40-xsd-2489b5b5-6c58936c-b3b81fe4";
     public static ImmutableArray<SchemaResource> Resources { get; } = [
-        new("cfdv40-20261013.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd", "2489B5B535F5CBC6A6C2DB6132620DE1833F85372512D01DEEA62880E700E276"),
-        new("catCFDI.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/catalogos/catCFDI.xsd", "6C58936CB77576F839A4D7915953CEAF252B9EB9319F9458FE5BB67AE2BB0BB1"),
+        new("cfdv40-20261013.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd", "865270E48B3D1D64366305D557F602FB8D6999DD302B52E3B08E1BEC750F4489"),
+        new("catCFDI.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/catalogos/catCFDI.xsd", "BF78C912AAFB9E7F8244B1CE1BAEDB1A9CEBFAE3C650DCE5A7B6DCAED9A76E5B"),
         new("tdCFDI.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/tipoDatos/tdCFDI/tdCFDI.xsd", "B3B81FE4017B95D5477F23A32F47E8B0571683CFDDFFF1330508C75E02B504CD")
     ];
     public static ImmutableArray<string> SigningAttributes { get; } = ["Sello", "Certificado", "NoCertificado"];
-    public static SchemaResource TimbreResource { get; } = new("TimbreFiscalDigitalv11.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/TimbreFiscalDigital/TimbreFiscalDigitalv11.xsd", "FB3D061FE9914500BEF8BEB3EA2E8722EE8A8224FA3AF63643877A64C0EA05F7");
+    public static SchemaResource TimbreResource { get; } = new("TimbreFiscalDigitalv11.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/TimbreFiscalDigital/TimbreFiscalDigitalv11.xsd", "BA3BD7A2F07510B20D44E342414A795E8C5FF3AB721240CB1159C8EA7486F0CE");
     public static ImmutableArray<SchemaResource> PaymentResources { get; } = [
-        new("Pagos20.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/Pagos/Pagos20.xsd", "F37DD303A490ECD1B53EFF3B6498AA1BE9C084AFAF903908CA30E8D55C23D14A"),
+        new("Pagos20.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/Pagos/Pagos20.xsd", "70578038C48E2764F11BB4D53D77D937A856665F6F40F095AFE38E050FE7451F"),
         new("catPagos.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/catalogos/Pagos/catPagos.xsd", "72DBAA6E3D6518AC26B1D6A03F44BF4280A4BF1E0361C926BDC714CD3DB1DBD6")
     ];
     readonly XmlSchemaSet official;

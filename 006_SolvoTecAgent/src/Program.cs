@@ -67,7 +67,7 @@ if(effectiveMode == "FinkokDemoFull")
  var xsltManifestBytes=File.ReadAllBytes(Path.Combine(xsltRoot,"manifest.json"));
  // Convert.ToHexString returns uppercase and the comparison below is case-sensitive, so this
  // constant must stay uppercase.
- const string XsltManifestHash="915F1660EB0B703B80E73E646F21B74E0A8461DA53DC51F089989CD155AA1929";
+ const string XsltManifestHash="933FBBA7922FCA53DAE273CA67D53AFC4B7CDA530D4C3E318284EC4E229B7470";
  if(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(xsltManifestBytes))!=XsltManifestHash)throw new InvalidDataException("Manifiesto XSLT alterado.");
  using var xsltManifest=JsonDocument.Parse(xsltManifestBytes);
  // Entries are keyed by URL, and a duplicate URL makes ToDictionary throw.

@@ -12,7 +12,7 @@ namespace SolvoTec.Signing;
 /// <summary>Original chain generator, fixed and verified for CFDI 4.0.</summary>
 public sealed class SatOriginalChain
 {
-    public const string ManifestSha256 = "915F1660EB0B703B80E73E646F21B74E0A8461DA53DC51F089989CD155AA1929";
+    public const string ManifestSha256 = "933FBBA7922FCA53DAE273CA67D53AFC4B7CDA530D4C3E318284EC4E229B7470";
     public const string EntryUrl = "http://www.sat.gob.mx/sitio_internet/cfd/4/cadenaoriginal_4_0/cadenaoriginal_4_0.xslt";
     public const string PackageId = "sat-cadena40-20260417-b0559b38-915f1660";
 

@@ -1,0 +1,53 @@
+using SolvoTec.Core;
+using SolvoTec.Signing;
+using SolvoTec.Xml;
+
+namespace SolvoTec.Tests;
+
+/// <summary>SAT's files from ../shared/sat (or SOLVOTEC_SAT), the catCFDI stand-in and the shipped catalog package, loaded once.</summary>
+public static class Sat
+{
+    public static readonly string Repo = FindRepo();
+    public static readonly string Files = Environment.GetEnvironmentVariable("SOLVOTEC_SAT") ?? Path.GetFullPath(Path.Combine(Repo, "..", "shared", "sat"));
+    public static readonly string PackagePath = Path.Combine(Repo, "006_SolvoTecAgent", "artifacts", "sat-analysis", "sat-package.json");
+    public static readonly SatCatalogs Catalogs = SatCatalogs.FromJson(File.ReadAllText(PackagePath));
+    public static readonly SatSchemas Schemas = new(
+        new Dictionary<string, byte[]> { ["cfdv40-20261013.xsd"] = Read("sat-cache/cfdv40-20261013.xsd"), ["tdCFDI.xsd"] = Read("sat-cache/tdCFDI.xsd"), ["catCFDI.xsd"] = File.ReadAllBytes(Path.Combine(Repo, "stubs", "sat", "catCFDI.xsd")) },
+        Read("sat-tfd/TimbreFiscalDigitalv11.xsd"),
+        new Dictionary<string, byte[]> { ["Pagos20.xsd"] = Read("sat-payments/Pagos20.xsd"), ["catPagos.xsd"] = Read("sat-payments/catPagos.xsd") });
+    public static readonly SatOriginalChain Chain = LoadChain();
+    public static readonly SignedXmlVerifier Verifier = new(Chain);
+    public static readonly TimeProvider Clock = new FixedClock(new DateTimeOffset(2026, 6, 15, 18, 0, 0, TimeSpan.Zero));
+
+    public static byte[] Read(string relative) => File.ReadAllBytes(Path.Combine(Files, relative));
+    public static SatTestCsd TestCsd() => new(Read("csd/EKU9003173C9.cer"), Read("csd/EKU9003173C9.key"), File.ReadAllText(Path.Combine(Files, "csd/EKU9003173C9-password.txt")).Trim());
+
+    static SatOriginalChain LoadChain()
+    {
+        var manifest = Read("sat-xslt/manifest.json");
+        using var doc = System.Text.Json.JsonDocument.Parse(manifest);
+        return new SatOriginalChain(manifest, doc.RootElement.GetProperty("files").EnumerateArray()
+            .ToDictionary(f => f.GetProperty("url").GetString()!, f => Read("sat-xslt/" + f.GetProperty("file").GetString())));
+    }
+
+    static string FindRepo()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
+            if (File.Exists(Path.Combine(dir.FullName, "SolvoTec.sln"))) return dir.FullName;
+        throw new DirectoryNotFoundException("SolvoTec.sln");
+    }
+
+    /// <summary>A valid MXN income invoice of SAT's test issuer, dated inside the package window.</summary>
+    public static Invoice MxnInvoice(string rfc = "EKU9003173C9", string fecha = "2026-06-15T10:00:00") => new(
+        "4.0", "I", "MXN", "01", "42501", "PUE", "03", "G03",
+        new Party(rfc, "ESCUELA KEMPER URGATE", "601", null!),
+        new Party("URE180429TM6", "UNIVERSIDAD ROBOTICA ESPAÑOLA", "601", "86991"),
+        [new Concept("01010101", "H87", "Servicio de prueba", "2", "100.00", null!, "02", null,
+            new ConceptTaxes([new Tax("200.00", "002", "Tasa", "0.160000", "32.00")]))],
+        fecha, null, new ExpectedTotals("200.00", null, "232.00", "32.00", null), "A", "1001");
+}
+
+public sealed class FixedClock(DateTimeOffset now) : TimeProvider
+{
+    public override DateTimeOffset GetUtcNow() => now;
+}
