@@ -24,7 +24,7 @@ public sealed class StampedXmlVerifier(SatSchemas schemas, SignedXmlVerifier sig
     /// capped at 4,194,304 characters, about 4 MiB.
     /// </summary>
     private static XDocument Read(string xml) { using var reader=System.Xml.XmlReader.Create(new StringReader(xml), new(){DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=4194304}); return XDocument.Load(reader); }
-    public StampVerification Verify(string submitted, string returned, string? reportedUuid)
+    public StampVerification Verify(string submitted, string returned, string? reportedUuid = null)
     {
         try
         {

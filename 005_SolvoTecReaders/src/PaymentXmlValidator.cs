@@ -32,7 +32,35 @@ public sealed class PaymentXmlValidator(SatCatalogs catalogs)
             _ => null
         };
 
-    private sealed class Review(PaymentXmlValidator owner, string file, DateTime date, XElement totalNode)
+    /// <summary>
+    /// Reviews a Pagos 2.0 receipt against the rules below. The XML is read with no DTD, no resolver
+    /// and the readers' 4 MiB cap; a document that is not a cfdi:Comprobante with one pago20:Pagos and
+    /// its Totales comes back as one error.
+    /// </summary>
+    public PaymentXmlReview Review(byte[] xml, string file)
+    {
+        XNamespace c = "http://www.sat.gob.mx/cfd/4", p = "http://www.sat.gob.mx/Pagos20";
+        PaymentXmlReview Refuse(int line, string message) => new(file, false, false,
+            [new PaymentIssue(file, "PAY_XML_STRUCTURE", line, "", null, null, "/", null, "cfdi:Comprobante con un pago20:Pagos y sus Totales", message)], [], []);
+        if (xml.Length is 0 or > 4_194_304) return Refuse(0, "Se requiere entre 1 byte y 4 MiB.");
+        XDocument document;
+        try
+        {
+            using var reader = XmlReader.Create(new MemoryStream(xml, false), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 4_194_304 });
+            document = XDocument.Load(reader, LoadOptions.SetLineInfo);
+        }
+        catch (XmlException ex) { return Refuse(ex.LineNumber, "XML mal formado, DTD prohibido o límite de lectura excedido."); }
+        var root = document.Root;
+        var pagos = root?.Elements(c + "Complemento").Elements(p + "Pagos").ToArray() ?? [];
+        var totals = pagos.Length == 1 ? pagos[0].Elements(p + "Totales").ToArray() : [];
+        if (root?.Name != c + "Comprobante" || totals.Length != 1 || !DateTime.TryParseExact(root.Attribute("Fecha")?.Value, "yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
+            return Refuse(0, "Se requiere cfdi:Comprobante con Fecha válida y un único pago20:Pagos con Totales.");
+        var review = new Reviewer(this, file, date, totals[0]);
+        review.Walk(root, pagos[0]);
+        return review.ToReview();
+    }
+
+    private sealed class Reviewer(PaymentXmlValidator owner, string file, DateTime date, XElement totalNode)
     {
         private static readonly XNamespace Cfdi = "http://www.sat.gob.mx/cfd/4";
         private static readonly XNamespace P = "http://www.sat.gob.mx/Pagos20";
@@ -72,6 +100,76 @@ public sealed class PaymentXmlValidator(SatCatalogs catalogs)
                 null, a.HasLineInfo() ? a.LinePosition : null, "/" + path + (attribute is null ? "" : "/@" + attribute),
                 attribute is null ? null : Dv(n, attribute), expected, message,
                 code.StartsWith("CRP", StringComparison.Ordinal) ? code : null));
+        }
+
+        /// <summary>Walks the receipt: fixed Comprobante and Concepto values, each Pago and its documents, then the Totales.</summary>
+        internal void Walk(XElement root, XElement pagos)
+        {
+            string Fixed(string path) => PelnotroPaymentReader.SatCode("PELNOTRO_PAY_FIXED", path) ?? "PAY_XML_FIXED";
+            Enum(root, "TipoDeComprobante", "P", Fixed("tipoDeComprobante"));
+            Enum(root, "Exportacion", "01", Fixed("exportacion"));
+            Amount(root, "SubTotal", 0m, Fixed("subTotal"));
+            Amount(root, "Total", 0m, Fixed("total"));
+            Enum(root, "Moneda", "XXX", Fixed("moneda"));
+            foreach (var attr in new[] { "FormaPago", "MetodoPago", "CondicionesDePago", "Descuento", "TipoCambio" }) Forbidden(root, attr, "PAY_XML_FIXED");
+            var concepts = root.Elements(Cfdi + "Conceptos").Elements(Cfdi + "Concepto").ToArray();
+            Check("PAY_XML_FIXED", concepts.Length == 1, root, null, "Un solo cfdi:Concepto", "El CFDI de pagos lleva un único concepto.");
+            foreach (var concept in concepts.Take(1))
+            {
+                Enum(concept, "ClaveProdServ", "84111506", Fixed("concepto.claveProdServ"));
+                Amount(concept, "Cantidad", 1m, Fixed("concepto.cantidad"));
+                Enum(concept, "ClaveUnidad", "ACT", Fixed("concepto.claveUnidad"));
+                Enum(concept, "Descripcion", "Pago", Fixed("concepto.descripcion"));
+                Amount(concept, "ValorUnitario", 0m, Fixed("concepto.valorUnitario"));
+                Amount(concept, "Importe", 0m, Fixed("concepto.importe"));
+                Enum(concept, "ObjetoImp", "01", Fixed("concepto.objetoImp"));
+                foreach (var attr in new[] { "NoIdentificacion", "Unidad", "Descuento" }) Forbidden(concept, attr, "PAY_XML_FIXED");
+            }
+            decimal paymentsTotal = 0m;
+            foreach (var pago in pagos.Elements(P + "Pago"))
+            {
+                string? currency = Dv(pago, "MonedaP");
+                Catalog(pago, "FormaDePagoP", "c_FormaPago", "CRP20212");
+                Check("CRP20212", Dv(pago, "FormaDePagoP") != "99", pago, "FormaDePagoP", "Distinta de 99", "FormaDePagoP no puede ser 99.");
+                var currencyEntry = Catalog(pago, "MonedaP", "c_Moneda", "CRP20213");
+                Check("CRP20213", currency != "XXX", pago, "MonedaP", "Distinta de XXX", "MonedaP no puede ser XXX.");
+                decimal? exchange = D(pago, "TipoCambioP", 6, false);
+                if (currency == "MXN") Check("CRP20215", pago.Attribute("TipoCambioP") is null || exchange == 1m, pago, "TipoCambioP", "1", "Para MXN TipoCambioP debe ser 1.");
+                decimal? amount = D(pago, "Monto");
+                Check("CRP20218", amount > 0, pago, "Monto", "Mayor que cero", "Monto debe ser positivo.");
+                Bank(pago);
+                List<(XElement Relation, decimal Equivalence)> transfers = [], retained = [];
+                List<PaymentAllocation> allocations = [];
+                foreach (var document in pago.Elements(P + "DoctoRelacionado"))
+                {
+                    string? documentCurrency = Dv(document, "MonedaDR");
+                    Catalog(document, "MonedaDR", "c_Moneda", "CRP20236");
+                    Check("CRP20236", documentCurrency != "XXX", document, "MonedaDR", "Distinta de XXX", "MonedaDR no puede ser XXX.");
+                    if (documentCurrency == currency) Check("CRP20238", Dv(document, "EquivalenciaDR") == "1", document, "EquivalenciaDR", "1", "EquivalenciaDR debe ser 1 en la moneda del pago.");
+                    decimal? equivalence = D(document, "EquivalenciaDR", 10), previous = D(document, "ImpSaldoAnt"), paid = D(document, "ImpPagado"), remaining = D(document, "ImpSaldoInsoluto");
+                    Check("CRP20239", previous > 0, document, "ImpSaldoAnt", "Mayor que cero", "ImpSaldoAnt debe ser positivo.");
+                    Check("CRP20241", paid > 0, document, "ImpPagado", "Mayor que cero", "ImpPagado debe ser positivo.");
+                    if (previous is decimal before && paid is decimal now && remaining is decimal after)
+                        Check("CRP20244", after == before - now, document, "ImpSaldoInsoluto", (before - now).ToString(Inv), "ImpSaldoInsoluto debe ser ImpSaldoAnt menos ImpPagado.");
+                    Catalog(document, "ObjetoImpDR", "c_ObjetoImp", "CRP20245");
+                    if (Dv(document, "ImpPagado") is { } paidText && Dv(document, "EquivalenciaDR") is { } equivalenceText) allocations.Add(new(paidText, equivalenceText, documentCurrency == currency));
+                    var taxes = document.Element(P + "ImpuestosDR");
+                    foreach (var tax in taxes?.Element(P + "TrasladosDR")?.Elements(P + "TrasladoDR") ?? []) { Tax(tax, false); transfers.Add((tax, equivalence ?? 1m)); }
+                    foreach (var tax in taxes?.Element(P + "RetencionesDR")?.Elements(P + "RetencionDR") ?? []) { Tax(tax, true); retained.Add((tax, equivalence ?? 1m)); }
+                }
+                // The amount must cover its documents as PaymentArithmetic decides; values outside its
+                // domain were already reported as number errors.
+                if (amount is decimal monto && currencyEntry?.Decimals is int decimals && allocations.Count > 0)
+                {
+                    try { var assessment = PaymentArithmetic.Assess(monto, decimals, allocations); Check(assessment.SatCode ?? "CRP20217", assessment.Accepted, pago, "Monto", assessment.TruncatedSum.ToString(Inv), "Monto no cubre la suma de ImpPagado convertidos por EquivalenciaDR."); }
+                    catch (ArgumentException) { }
+                }
+                Summaries(pago, transfers, retained, exchange);
+                paymentsTotal += (amount ?? 0m) * (exchange ?? 1m);
+            }
+            foreach (var (attr, expected) in expectedTotals)
+                Check(expectedTotalCodes[attr], D(totalNode, attr, 6, false) == PaymentArithmetic.Round(expected, 2), totalNode, attr, PaymentArithmetic.Round(expected, 2).ToString(Inv), "Total distinto de la suma de los resúmenes por tipo de cambio, redondeada a dos decimales.");
+            Check("PAY_XML_TOTAL_PAYMENTS", D(totalNode, "MontoTotalPagos") == PaymentArithmetic.Round(paymentsTotal, 2), totalNode, "MontoTotalPagos", PaymentArithmetic.Round(paymentsTotal, 2).ToString(Inv), "MontoTotalPagos distinto de la suma de Monto por TipoCambioP.");
         }
 
         internal static string? Dv(XElement n, string attribute) => n.Attribute(attribute)?.Value;

@@ -87,7 +87,7 @@ public sealed class PelnotroDocumentService
         var record = mapping.Item1;
         // Header fields are located on the first row of their record type, even when that type
         // repeats.
-        var row = rows.FirstOrDefault(r => r.Record == record);
-        return new PelnotroIssue(issue.Code, row?.Line ?? 0, record, mapping.Item2, path, issue.Message, issue.SatCode);
+        var first = rows.FirstOrDefault(r => r.Record == record);
+        return new PelnotroIssue(issue.Code, first?.Line ?? 0, record, mapping.Item2, path, issue.Message, issue.SatCode);
     }
 }

@@ -29,3 +29,13 @@ public sealed record PaymentDocument(
     decimal Paid,
     decimal Remaining,
     string TaxObject);
+
+/// <summary>
+/// Reading, validation and draft of one PELNOTRO invoice; LocatedErrors point back into the TXT.
+/// </summary>
+public sealed record PelnotroProcessingResult(
+    bool PreliminaryAccepted,
+    PelnotroReadResult Reading,
+    SolvoTec.Core.ValidationResult? Validation,
+    IReadOnlyList<PelnotroIssue> LocatedErrors,
+    SolvoTec.Xml.DraftXmlResult? Draft);

@@ -62,7 +62,7 @@ public sealed class FullPipelineProcessor : IAgentProcessor
     /// The branch comes from the last two letters of the series. An unknown suffix or a series
     /// shorter than two letters gives null, which Safe then rejects.
     /// </summary>
-    static string? Branch(string series) => series.Length >= 2 ? series[^2..] switch
+    internal static string? Branch(string series) => series.Length >= 2 ? series[^2..] switch
     {
         "MA" => "TBHMAT", "MX" => "TBHMEX", "QR" => "TBHQRO", "TR" => "TBHTRO", "MY" => "TBHMTY",
         "TO" => "TBHTOR", "PU" => "TBHPUE", "TM" => "CALLELIX", "UN" => "BELMEVIA", _ => null
@@ -194,7 +194,7 @@ public sealed class FullPipelineProcessor : IAgentProcessor
         var existing = journal.Find(operation);
         // The same operation with different signed XML means the invoice was signed again with
         // other content. The code blocks instead of stamping a second version.
-        if (existing is not null && existing.Value.Hash != hash) return new("blocked", "IDEMPOTENCY_CONFLICT", null);
+        if (existing is not null && existing.Value.submittedHash != hash) return new("blocked", "IDEMPOTENCY_CONFLICT", null);
         var returned = journal.ReadReturned(hash);
         // A reply preserved by an earlier run is verified first, so a resume after a crash past
         // PreserveReturned skips the PAC entirely.
@@ -203,13 +203,13 @@ public sealed class FullPipelineProcessor : IAgentProcessor
         {
             // A saved rejection is replayed without contacting the PAC again, so a resumed run
             // cannot resend a rejected invoice.
-            if (existing?.Result?.State == "rejected")
-                return Reject(existing.Value.Result.Code ?? "PAC_REJECTED", "Rechazo guardado del PAC; no se repitió el envío.");
+            if (existing?.lastResult?.State == "rejected")
+                return Reject(existing.Value.lastResult.Code ?? "PAC_REJECTED", "Rechazo guardado del PAC; no se repitió el envío.");
             // Begin decides whether this call owns the first submission. When the operation was
             // already started, only Recover is used, so a crash after sending never leads to a
             // second Stamp.
             var claim = journal.Begin(operation, signedXml);
-            var reply = claim.StartedHere
+            var reply = claim.Proceed
                 ? await pac.Stamp(signedXml, ct)
                 : await pac.Recover(signedXml, ct);
             returned = reply.Xml;
@@ -218,7 +218,7 @@ public sealed class FullPipelineProcessor : IAgentProcessor
                 // Only a first submission from this process counts as a business rejection, and
                 // codes 300, 701, 702 and 703 never do. Anything else is saved as outcome-unknown
                 // and retried through Recover, never resent through Stamp.
-                var businessReject = claim.StartedHere && reply.Outcome == "rejected" &&
+                var businessReject = claim.Proceed && reply.Outcome == "rejected" &&
                     reply.Code is not ("300" or "701" or "702" or "703");
                 journal.Save(new TestStampResult(businessReject ? "rejected" : "outcome-unknown", true, false,
                     null, null, hash, null, null, reply.Code, reply.HttpStatus,

@@ -111,13 +111,13 @@ public sealed class PaymentPipelineProcessor(PelnotroPaymentReader reader, Payme
         var existing = journal.Find(operation);
         // The same operation with a different signed XML would be a second stamp for one folio, so
         // the run stops instead of sending.
-        if (existing is not null && existing.Value.SignedXmlSha256 != hash) return new("blocked", "IDEMPOTENCY_CONFLICT", null, null, null, null, null, null, false, false, "FACTURAS");
+        if (existing is not null && existing.Value.submittedHash != hash) return new("blocked", "IDEMPOTENCY_CONFLICT", null, null, null, null, null, null, false, false, "FACTURAS");
         var returned = journal.ReadReturned(hash);
         var verification = returned is null ? null : verifier.Verify(signedXml, returned);
         if (verification?.Valid is not true)
         {
             // A stored PAC rejection is returned again without another send.
-            if (existing?.Result?.State is "rejected") return Reject(existing.Value.Result.Code ?? "PAC_REJECTED", "Rechazo guardado del PAC; no se repitió el envío.");
+            if (existing?.lastResult?.State is "rejected") return Reject(existing.Value.lastResult.Code ?? "PAC_REJECTED", "Rechazo guardado del PAC; no se repitió el envío.");
             // Proceed is false when a previous attempt may already have reached the PAC. In that
             // case Recover asks for the earlier result instead of stamping twice.
             var claim = journal.Begin(operation, signedXml);

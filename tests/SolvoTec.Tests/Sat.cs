@@ -51,3 +51,13 @@ public sealed class FixedClock(DateTimeOffset now) : TimeProvider
 {
     public override DateTimeOffset GetUtcNow() => now;
 }
+
+/// <summary>The sample TXT files under tests/data, with their dates moved where a test needs it.</summary>
+public static class Samples
+{
+    public static string Text(string name) => File.ReadAllText(Path.Combine(Sat.Repo, "tests", "data", name));
+    public static byte[] Bytes(string text) => System.Text.Encoding.ASCII.GetBytes(text);
+    /// <summary>Replaces one field (by record and index) in the sample, every row of that record.</summary>
+    public static string With(string text, string record, int field, string value) => string.Join("\r\n", text.Split("\r\n").Select(l =>
+        l.StartsWith(record + "|", StringComparison.Ordinal) ? string.Join("|", l.Split('|').Select((f, i) => i == field ? value : f)) : l));
+}
