@@ -1,5 +1,11 @@
 namespace SolvoTec.Agent;
 
+/// <summary>Turns one claimed input into an output the engine publishes, rejects, blocks or retries.</summary>
+public interface IAgentProcessor
+{
+    Task<AgentOutput> Process(byte[] input, CancellationToken ct);
+}
+
 /// <summary>
 /// Result of one processed invoice file; Signed and Stamped default to false and DocumentType to
 /// "FACTURAS" when a caller leaves them out.

@@ -22,6 +22,21 @@ public static class Sat
     public static byte[] Read(string relative) => File.ReadAllBytes(Path.Combine(Files, relative));
     public static SatTestCsd TestCsd() => new(Read("csd/EKU9003173C9.cer"), Read("csd/EKU9003173C9.key"), File.ReadAllText(Path.Combine(Files, "csd/EKU9003173C9-password.txt")).Trim());
 
+    /// <summary>The valid invoice as PPD, signed with SAT's test CSD and given a TimbreFiscalDigital, as a paid invoice's stamped XML.</summary>
+    public static string StampedPpd()
+    {
+        using var csd = TestCsd();
+        var validator = new InvoiceValidator(Catalogs, Clock);
+        var signed = new TestSigningService(new DraftXmlService(validator, Schemas), Schemas, Chain, csd, Verifier, Clock).Generate(MxnInvoice() with { MetodoPago = "PPD", FormaPago = "99" });
+        var doc = System.Xml.Linq.XDocument.Parse(signed.Xml!);
+        System.Xml.Linq.XNamespace c = "http://www.sat.gob.mx/cfd/4", t = "http://www.sat.gob.mx/TimbreFiscalDigital";
+        doc.Root!.Add(new System.Xml.Linq.XElement(c + "Complemento", new System.Xml.Linq.XElement(t + "TimbreFiscalDigital", new System.Xml.Linq.XAttribute(System.Xml.Linq.XNamespace.Xmlns + "tfd", t),
+            new System.Xml.Linq.XAttribute("Version", "1.1"), new System.Xml.Linq.XAttribute("UUID", "5A1B2C3D-4E5F-4A6B-8C7D-9E0F1A2B3C4D"), new System.Xml.Linq.XAttribute("FechaTimbrado", "2026-06-15T10:05:00"),
+            new System.Xml.Linq.XAttribute("RfcProvCertif", "SPR190613I52"), new System.Xml.Linq.XAttribute("SelloCFD", doc.Root.Attribute("Sello")!.Value),
+            new System.Xml.Linq.XAttribute("NoCertificadoSAT", "30001000000500003456"), new System.Xml.Linq.XAttribute("SelloSAT", "AAAA"))));
+        return doc.ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
+    }
+
     static SatOriginalChain LoadChain()
     {
         var manifest = Read("sat-xslt/manifest.json");
@@ -49,7 +64,8 @@ public static class Sat
 
 public sealed class FixedClock(DateTimeOffset now) : TimeProvider
 {
-    public override DateTimeOffset GetUtcNow() => now;
+    public DateTimeOffset Now { get; set; } = now;
+    public override DateTimeOffset GetUtcNow() => Now;
 }
 
 /// <summary>The sample TXT files under tests/data, with their dates moved where a test needs it.</summary>
