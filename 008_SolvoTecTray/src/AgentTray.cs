@@ -21,6 +21,25 @@ sealed class AgentTray : ApplicationContext
     readonly System.Windows.Forms.Timer timer;
     bool readerPending;
 
+    public AgentTray(string? artifactsRoot)
+    {
+        // Without a root, the data folder the updater installs to.
+        Artifacts = Path.GetFullPath(artifactsRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Norvale", "SolvoTec.Artifacts"));
+        // No art ships with the tray: the icon is a blank placeholder.
+        using (var blank = new System.Drawing.Bitmap(16, 16)) brand = System.Drawing.Icon.FromHandle(blank.GetHicon());
+        state = new ToolStripMenuItem("Servicio: " + Status) { Enabled = false };
+        menu = new ContextMenuStrip();
+        menu.Items.AddRange(new ToolStripItem[] { state, new ToolStripMenuItem("Abrir TXT", null, OnOpenTxt), new ToolStripMenuItem("Abrir LOG", null, OnOpenLog),
+            new ToolStripMenuItem("Abrir ENVIADOS", null, OnOpenSent), new ToolStripMenuItem("Actualizar estado", null, OnRefresh), new ToolStripMenuItem("Salir", null, OnExit) });
+        menu.Opening += OnMenuOpening;
+        icon = new NotifyIcon { Icon = brand, ContextMenuStrip = menu, Text = "SolvoTec - Pruebas", Visible = true };
+        icon.DoubleClick += OnIconDoubleClick;
+        timer = new System.Windows.Forms.Timer { Interval = 30000 };
+        timer.Tick += OnTimerTick;
+        timer.Start();
+        RefreshStatus();
+    }
+
     void RefreshStatus()
     {
         var config = Path.Combine(Artifacts, "agent-config", "active-root.json");
@@ -65,6 +84,8 @@ sealed class AgentTray : ApplicationContext
                 ? "No instalado" : "Estado no disponible";
         }
         catch (Win32Exception) { Status = "Sin acceso al estado"; }
+        // Where there is no service manager (Mono off Windows), the state cannot be read.
+        catch (Exception ex) when (ex is NotImplementedException or PlatformNotSupportedException) { Status = "Estado no disponible"; }
         state.Text = $"Servicio: {Status}" + (readerPending ? " | Lector pendiente" : "");
         icon.Text = $"SolvoTec - Pruebas | {Status}" + (readerPending ? " | Lector pendiente" : "");
     }
