@@ -12,6 +12,7 @@ import base64
 import csv
 import datetime
 import email.parser
+import email.policy
 import hashlib
 import html
 import http.server
@@ -189,7 +190,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         if host in (SW, SW_API) and not self.authorized():
             return self.json(401, {"status": "error", "message": "AU2001 - Token inválido o expirado."})
         if host == SW and self.command == "POST" and url.path == "/cfdi33/stamp/v4/":
-            form = email.parser.BytesParser().parsebytes(b"Content-Type: " + self.headers["Content-Type"].encode() + b"\r\n\r\n" + data)
+            form = email.parser.BytesParser(policy=email.policy.default).parsebytes(b"Content-Type: " + self.headers["Content-Type"].encode() + b"\r\n\r\n" + data)
             part = next(p for p in form.iter_parts() if p.get_param("name", header="content-disposition") == "xml")
             code, message, record = stamper.stamp(part.get_payload(decode=True).decode("utf-8"))
             if code:
