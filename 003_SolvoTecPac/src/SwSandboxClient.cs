@@ -264,6 +264,7 @@ public sealed class SwSandboxClient : ISandboxStampClient, IDisposable
 
     public async Task<RecoveryReply> Recover(Guid uuid, CancellationToken ct)
     {
+        var id = uuid.ToString("D");
         try
         {
             await _submissions.WaitAsync(ct);
@@ -271,7 +272,7 @@ public sealed class SwSandboxClient : ISandboxStampClient, IDisposable
             {
                 var bearer = await Token(ct);
                 if (bearer is null) return new RecoveryReply("outcome-unknown", null, null, null, "SW_AUTH_REJECTED");
-                using var request = new HttpRequestMessage(HttpMethod.Get, RecoveryOrigin + "/datawarehouse/v1/live/" + uuid.ToString("D"));
+                using var request = new HttpRequestMessage(HttpMethod.Get, RecoveryOrigin + "/datawarehouse/v1/live/" + id);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
                 using var response = await _http.SendAsync(request, ct);
                 if (response.StatusCode == System.Net.HttpStatusCode.NotFound) return new RecoveryReply("not-found", null, null, null, "SW_RECOVERY_NOT_FOUND");
@@ -279,18 +280,18 @@ public sealed class SwSandboxClient : ISandboxStampClient, IDisposable
                 using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
                 var root = document.RootElement;
                 var record = root.GetProperty("status").GetString() == "success" && root.GetProperty("data").GetProperty("records") is { ValueKind: JsonValueKind.Array } found
-                    ? found.EnumerateArray().FirstOrDefault(r => r.TryGetProperty("uuid", out var id) && string.Equals(id.GetString(), uuid.ToString("D"), StringComparison.OrdinalIgnoreCase)) : default;
+                    ? found.EnumerateArray().FirstOrDefault(r => r.TryGetProperty("uuid", out var value) && string.Equals(value.GetString(), id, StringComparison.OrdinalIgnoreCase)) : default;
                 if (record.ValueKind != JsonValueKind.Object) return new RecoveryReply("not-found", null, null, null, "SW_RECOVERY_NOT_FOUND");
                 var statusSat = record.TryGetProperty("statusSAT", out var status) ? status.GetString() : null;
                 // Only an https address on the sandbox download host is followed; anything else is
                 // refused without downloading.
                 if (!Uri.TryCreate(record.TryGetProperty("urlXml", out var url) ? url.GetString() : null, UriKind.Absolute, out var source) || source.Scheme != Uri.UriSchemeHttps || source.Host != DownloadHost)
-                    return new RecoveryReply("refused", null, uuid.ToString("D"), statusSat, "SW_RECOVERY_URL_REFUSED");
+                    return new RecoveryReply("refused", null, id, statusSat, "SW_RECOVERY_URL_REFUSED");
                 using var download = await _http.GetAsync(source, ct);
-                if (!download.IsSuccessStatusCode) return new RecoveryReply("outcome-unknown", null, uuid.ToString("D"), statusSat, "SW_RECOVERY_DOWNLOAD");
+                if (!download.IsSuccessStatusCode) return new RecoveryReply("outcome-unknown", null, id, statusSat, "SW_RECOVERY_DOWNLOAD");
                 var xml = await download.Content.ReadAsStringAsync(ct);
-                if (xml.Length > 4 * 1024 * 1024) return new RecoveryReply("outcome-unknown", null, uuid.ToString("D"), statusSat, "SW_RECOVERY_TOO_LARGE");
-                return new RecoveryReply("received", xml, uuid.ToString("D"), statusSat, null);
+                if (xml.Length > 4 * 1024 * 1024) return new RecoveryReply("outcome-unknown", null, id, statusSat, "SW_RECOVERY_TOO_LARGE");
+                return new RecoveryReply("received", xml, id, statusSat, null);
             }
             finally { _submissions.Release(); }
         }
