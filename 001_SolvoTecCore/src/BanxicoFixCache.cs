@@ -131,7 +131,7 @@ public sealed class BanxicoFixCache : IFixProvider
             // still finds an earlier value.
             if(day>requested || day<requested.AddDays(-14))continue;
             if(day==requested && TryNumber(row[3],out decimal payment))requestedPayment=payment;
-            if(TryNumber(row[2],out decimal fix))usable.Add((day,fix,TryNumber(row[3],out decimal dof)?dof:null));
+            if(TryNumber(row[1],out decimal fix))usable.Add((day,fix,TryNumber(row[2],out decimal dof)?dof:null));
         }
         // A date appearing twice makes the choice ambiguous, so the whole table is rejected rather
         // than picking one.

@@ -164,7 +164,7 @@ internal static class TaxCalculator
                 if (c.Errors.Count == before) output.Add(t);
                 continue;
             }
-            var rate = c.Number(t.TasaOCuota, p + ".tasaOCuota");
+            var rate = t.TasaOCuota is null ? null : c.Number(t.TasaOCuota, p + ".tasaOCuota");
             if (rate is not null && t.Impuesto is not null && t.TipoFactor is not null && !catalogs.ValidRate(t.Impuesto, t.TipoFactor, rate.Value, withheld, c.Date))
                 c.Add("SAT_TAX_RATE", p + ".tasaOCuota", "Tasa/cuota incompatible con impuesto, factor, dirección o vigencia.", withheld ? "CFDI40185" : "CFDI40179");
             // A withholding may omit its rate. Without a rate, no amount check runs and the entry

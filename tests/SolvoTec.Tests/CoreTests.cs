@@ -92,6 +92,10 @@ public class CoreTests
         Assert.Contains("TAX_DIRECTION", Codes(WithConcept(invoice, Line(new Tax("200.00", "001", "Tasa", "0.100000", "20.00")))));
         Assert.Contains("SAT_TAX_NODE", Codes(WithConcept(invoice, Line(new Tax("200.00", "002", "Tasa", "0.160000", "32.00")) with { ObjetoImp = "01" })));
         Assert.Empty(Codes(WithConcept(invoice, Line(new Tax("200.00", "002", "Tasa", "0.160000", "32.01")))));
+        // A transfer without its rate gets only the missing-rate error; a withholding may omit it.
+        Assert.Equal(["SAT_TAX_RATE_REQUIRED"], Codes(WithConcept(invoice, Line(new Tax("200.00", "002", "Tasa", null, "32.00")))));
+        var withheld = Line(new Tax("200.00", "002", "Tasa", "0.160000", "32.00")) with { Impuestos = new([new("200.00", "002", "Tasa", "0.160000", "32.00")], [new("200.00", "001", "Tasa")]) };
+        Assert.DoesNotContain("REQUEST_DECIMAL", Codes(WithConcept(invoice, withheld)));
     }
 
     [Fact]

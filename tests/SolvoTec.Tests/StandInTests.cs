@@ -98,7 +98,7 @@ public sealed class StandInTests : IDisposable
         Invoice Usd(string rate, string fecha = "2026-06-15T10:00:00") => Sat.MxnInvoice(fecha: fecha) with { Moneda = "USD", TipoCambio = rate };
         var inside = await validator.ValidateAsync(Usd("17.3000"));
         Assert.True(inside.PreliminaryAccepted, string.Join(";", inside.Errors.Select(e => e.Code)));
-        Assert.Equal(("within-range", "2026-06-15", "17.31"), (inside.Fix!.Status, inside.Fix.PublicationDate, inside.Fix.PublishedRate));
+        Assert.Equal(("within-range", "2026-06-15", "17.325"), (inside.Fix!.Status, inside.Fix.PublicationDate, inside.Fix.PublishedRate));
         Assert.Contains(Directory.GetFiles(work), f => f.EndsWith("2026-06-15.json"));
         Assert.Equal("FIX_RANGE_REVIEW", (await validator.ValidateAsync(Usd("30.0000"))).Errors.Single().Code);
         Assert.Equal("FIX_UNAVAILABLE", (await validator.ValidateAsync(Usd("17.3000", "2026-03-10T10:00:00"))).Errors.Single().Code);
