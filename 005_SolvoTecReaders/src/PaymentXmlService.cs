@@ -35,7 +35,7 @@ public sealed class PaymentXmlService
             addIssue("PAY_FISCAL_REFERENCES_REQUIRED","Faltan referencias fiscales o existen referencias duplicadas.");
         // Throws unless exactly one record carries that code; the index counts from zero.
         string field(string record,int field)=>reading.Records.Single(r=>r.Record==record).Fields[field].Trim();
-        XAttribute A(string name,object value)=>new(name,value);
+        XAttribute? A(string name,object? value)=>value is null?null:new(name,value);
         // Stops before the per-document checks so that currency and reference errors are returned
         // on their own.
         if(errors.Count>0) return new PaymentXmlResult(false,null,errors);

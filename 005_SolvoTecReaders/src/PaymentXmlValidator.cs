@@ -183,7 +183,7 @@ public sealed class PaymentXmlValidator(SatCatalogs catalogs)
         private void Pending(string code, XElement n, string? attr, string expected, string message) =>
             Add(pending, code, n, attr, expected, message);
 
-        private decimal? D(XElement n, string attr, int decimals = 6, bool required = true)
+        private decimal? D(XElement n, string attr, int decimals = 6, bool required = true, bool report = true)
         {
             string? raw = Dv(n, attr);
             if (raw is null && !required) return null;
@@ -193,7 +193,7 @@ public sealed class PaymentXmlValidator(SatCatalogs catalogs)
             if (raw is null || !Regex.IsMatch(raw, "^[0-9]{1,18}(\\.[0-9]{1," + decimals + "})?$", RegexOptions.CultureInvariant) ||
                 !decimal.TryParse(raw, NumberStyles.AllowDecimalPoint, Inv, out var v))
             {
-                Add(errors, "PAY_XML_NUMBER", n, attr, $"Decimal no negativo de hasta {decimals} posiciones",
+                if (report) Add(errors, "PAY_XML_NUMBER", n, attr, $"Decimal no negativo de hasta {decimals} posiciones",
                     "Atributo requerido ausente o número no conforme al dominio XSD; no se sustituye por cero.");
                 return null;
             }
@@ -321,7 +321,7 @@ public sealed class PaymentXmlValidator(SatCatalogs catalogs)
                 // Exento entries are matched without comparing rates. Other entries compare the
                 // parsed TasaOCuotaDR with the parsed TasaOCuotaP, so 0.160000 and 0.16 are
                 // treated as equal.
-                var supporting = transfers.Where(c => Dv(c.Relation, "ImpuestoDR") == tax && Dv(c.Relation, "TipoFactorDR") == factor && (factor == "Exento" || D(c.Relation, "TasaOCuotaDR") == rate)).ToArray();
+                var supporting = transfers.Where(c => Dv(c.Relation, "ImpuestoDR") == tax && Dv(c.Relation, "TipoFactorDR") == factor && (factor == "Exento" || D(c.Relation, "TasaOCuotaDR", report: false) == rate)).ToArray();
                 if (supporting.Length == 0) Add(errors, "PAY_XML_TRANSFER_UNBACKED", t, "ImpuestoP", "TrasladosDR de respaldo", "Resumen sin traslado equivalente en documentos.");
                 // Exento summaries must carry exactly these three attributes. Namespace
                 // declarations are ignored so that xmlns attributes on the element do not fail the

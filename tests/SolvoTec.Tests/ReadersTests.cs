@@ -24,6 +24,8 @@ public class ReadersTests
         var ok = Documents.Process(Samples.Bytes(Samples.Text("factura.txt")), null, true);
         Assert.True(ok.PreliminaryAccepted && ok.Draft!.Generated, string.Join(";", ok.LocatedErrors.Select(e => e.Code)));
         Assert.Contains("Folio=\"1001\"", ok.Draft.Xml);
+        // An empty global amount in T gives no value, as a zero does.
+        Assert.True(Documents.Process(Samples.Bytes(Samples.With(Samples.Text("factura.txt"), "T", 4, "")), null, true).PreliminaryAccepted);
         var bad = Documents.Process(Samples.Bytes(Samples.With(Samples.Text("factura.txt"), "L", 7, "ZZZ")), null, true);
         Assert.False(bad.PreliminaryAccepted);
         var issue = Assert.Single(bad.LocatedErrors);
@@ -76,6 +78,10 @@ public class ReadersTests
         Assert.True(review.InternallyConsistent);
         Assert.Contains("CRP20244", review.CheckedRules);
         Assert.Equal("PAY_FISCAL_REFERENCES_REQUIRED", new PaymentXmlService(Rules, Sat.Schemas).Generate(reading, []).Errors.Single().Code);
+        // Serie and Folio are optional: without them the attributes are left out.
+        var bare = new PaymentXmlService(Rules, Sat.Schemas).Generate(reading with { Payment = reading.Payment with { Serie = null, Folio = null } }, [Paid]);
+        Assert.True(bare.Generated && Sat.Schemas.ValidateUnsigned(bare.Xml!).UnsignedStructureValid);
+        Assert.DoesNotContain(" Serie=", bare.Xml);
     }
 
     [Fact]
