@@ -83,13 +83,13 @@ public sealed class FinkokDemoClient : IFinkokDemoPac, ISandboxStampClient, IDis
             var uuid = Child(result, "UUID");
             if (!string.IsNullOrWhiteSpace(xmlB64)) return new("received", status, xmlB64, uuid);
             // Code 307 keeps the outcome unknown and carries the UUID for recovery; any other
-            // well-formed code (ASCII letters, digits and underscores, at most 40 characters)
+            // well-formed code (ASCII letters, digits and underscores, 1 to 40 characters)
             // is a rejection; everything else is outcome-unknown.
             var incidencias = result.Element(Types + "Incidencias")?.Elements(Types + "Incidencia").ToArray() ?? [];
             // Only the first incidencia's code decides the outcome.
             var code = incidencias.FirstOrDefault()?.Element(Types + "CodigoError")?.Value;
             if (code == "307") return new("outcome-unknown", status, Code: "307", Uuid: uuid);
-            if (code is { Length: <= 40 } && code.All(c => char.IsAsciiLetterOrDigit(c) || c == '_'))
+            if (code is { Length: > 0 and <= 40 } && code.All(c => char.IsAsciiLetterOrDigit(c) || c == '_'))
                 return new("rejected", status, Code: code);
             // Reached when a result came back with neither stamped XML nor a well-formed code.
             return new("outcome-unknown", status, Code: "FINKOK_EMPTY_XML");

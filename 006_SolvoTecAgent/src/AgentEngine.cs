@@ -210,9 +210,10 @@ public sealed class AgentEngine : IDisposable
     private void Retry(AgentJob job, string code)
     {
         // Publishing, rejecting and claimed jobs keep their state, so the retry resumes the same
-        // step; all others become "retry". The delay is 5·2^min(Attempts,6) seconds, capped at
+        // step; all others become "retry". An INPUT_TOO_LARGE job keeps its code, so it is still
+        // rejected unread. The delay is 5·2^min(Attempts,6) seconds, capped at
         // 300: 1 attempt gives 10 s, 5 gives 160 s, 6 or more gives 300 s.
-        job = job with { State = job.State is "publishing" or "rejecting" or "claimed" ? job.State : "retry", Code = code,
+        job = job with { State = job.State is "publishing" or "rejecting" or "claimed" ? job.State : "retry", Code = job.Code == "INPUT_TOO_LARGE" ? job.Code : code,
                          RetryAfter = clock.GetUtcNow().AddSeconds(Math.Min(300, 5 * Math.Pow(2, Math.Min(job.Attempts, 6)))) };
         Save(job);
         Diagnostic(code, job);
@@ -352,13 +353,19 @@ public sealed class AgentEngine : IDisposable
             error = paths.At("ERROR", Path.GetFileNameWithoutExtension(job.InputName) + "-" + job.Id + ".txt");
         Diagnostic(job.Code ?? "VALIDATION_REJECTED", job);
         // If the error file already exists with the matching hash, an earlier attempt's move
-        // succeeded, so only the state change remains.
+        // succeeded or the same content was rejected before, so only a WORK copy left behind is
+        // removed before the state change.
         if (!File.Exists(error))
         {
             if (FileHash(Work(job)) != job.Hash) throw new InvalidDataException("TXT de trabajo alterado.");
             File.Move(Work(job), error);
         }
         else if (FileHash(error) != job.Hash) throw new InvalidDataException("ERROR alterado.");
+        else if (File.Exists(Work(job)))
+        {
+            if (FileHash(Work(job)) != job.Hash) throw new InvalidDataException("TXT de trabajo alterado.");
+            File.Delete(Work(job));
+        }
         Save(job with { State = "rejected", RetryAfter = null });
     }
 

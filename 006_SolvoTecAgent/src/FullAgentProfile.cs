@@ -50,6 +50,7 @@ public sealed class FullSigningRuntime(FullAgentProfile profile, DraftXmlService
             AgentPaths.Guard(p); using var doc = JsonDocument.Parse(File.ReadAllBytes(p)); var config = doc.RootElement;
             string V(string n) => config.GetProperty(n).GetString() ?? throw new InvalidDataException("CSD incompleto.");
             if (V("environment") != "Finkok-demo" || !config.GetProperty("realCsdDemoEnabled").GetBoolean() || V("expectedRfc") != rfc) throw new InvalidDataException("Ámbito CSD inválido.");
+            foreach (var k in new[] { "certificateFile", "keyFile", "passwordFile" }) AgentPaths.Guard(V(k));
             using var _ = SatTestCsd.FromExternalForSandbox(File.ReadAllBytes(V("certificateFile")), File.ReadAllBytes(V("keyFile")), File.ReadAllText(V("passwordFile")).Trim(), rfc,
                 V("expectedCertificateSha256"), V("expectedSerial"));
             // Signing itself does not check validity dates; only this method rejects an expired

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Net;
 using System.Text;
 using System.Text.Json;
 using SolvoTec.Agent;
@@ -35,6 +36,11 @@ public sealed class StandInTests : IDisposable
         public int Calls;
         public string Provider => inner.Provider;
         public Task<PacReply> Stamp(string xml, CancellationToken ct) { Calls++; return inner.Stamp(xml, ct); }
+    }
+
+    sealed class Reply(string body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) });
     }
 
     static TestSigningService Signing(SatTestCsd csd, TimeProvider clock)
@@ -159,5 +165,15 @@ public sealed class StandInTests : IDisposable
         var receipt = File.ReadAllText(paths.At("ENVIADOS", "TBHMEX", "PAGOS", "PMX" + folio + ".xml"));
         Assert.Contains("TimbreFiscalDigital", receipt);
         Assert.Contains("ImpPagado=\"116\"", receipt);
+
+        // A linked certificate, key or password file fails the material check, as it fails signing.
+        var key = Path.Combine(artifacts, "finkok-demo", "AAA010101AAA.key");
+        File.Move(key, key + ".real");
+        File.CreateSymbolicLink(key, key + ".real");
+        Assert.Throws<IOException>(signing.ValidateMaterial);
+        // A result with neither stamped XML nor an error code may still have been stamped.
+        using var empty = new FinkokDemoClient(new HttpClient(new Reply("<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><stampResponse xmlns=\"http://facturacion.finkok.com/stamp\"><stampResult>" +
+            "<Incidencias xmlns=\"apps.services.soap.core.views\"><Incidencia><CodigoError/></Incidencia></Incidencias></stampResult></stampResponse></s:Body></s:Envelope>")), credentials);
+        Assert.Equal("outcome-unknown", (await empty.Stamp("<x/>", CancellationToken.None)).Outcome);
     }
 }
