@@ -14,7 +14,7 @@ if (args.Length != 4) { Console.Error.WriteLine("Uso: SolvoTec.Example <sat> <re
 var (sat, repo, work) = (Path.GetFullPath(args[0]), Path.GetFullPath(args[1]), Path.GetFullPath(args[2]));
 byte[] Sat(string relative) => File.ReadAllBytes(Path.Combine(sat, relative));
 
-var catalogs = SatCatalogs.FromJson(File.ReadAllText(Path.Combine(repo, "006_SolvoTecAgent", "artifacts", "sat-analysis", "sat-package.json")));
+var catalogs = SatCatalogs.FromJson(File.ReadAllText(Path.Combine(repo, "SolvoTec.Agent", "artifacts", "sat-analysis", "sat-package.json")));
 var schemas = new SatSchemas(new Dictionary<string, byte[]>
 {
     ["cfdv40-20261013.xsd"] = Sat("sat-cache/cfdv40-20261013.xsd"), ["tdCFDI.xsd"] = Sat("sat-cache/tdCFDI.xsd"),

@@ -23,7 +23,7 @@ public sealed class AgentTests : IDisposable
         var validator = new InvoiceValidator(Sat.Catalogs, Sat.Clock);
         var reader = new PelnotroTxtReader();
         var documents = new PelnotroDocumentService(reader, validator, new DraftXmlService(validator, Sat.Schemas));
-        var archive = new PelnotroArchiveService(reader, documents, Sat.Catalogs, artifacts, "python3", Path.Combine(Sat.Repo, "006_SolvoTecAgent", "tools", "render-draft-pdf.py"));
+        var archive = new PelnotroArchiveService(reader, documents, Sat.Catalogs, artifacts, "python3", Path.Combine(Sat.Repo, "SolvoTec.Agent", "tools", "render-draft-pdf.py"));
         return new AgentEngine(paths, processor ?? new DraftAgentProcessor(documents, archive, paths), clock);
     }
 

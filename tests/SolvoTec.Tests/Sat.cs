@@ -9,7 +9,7 @@ public static class Sat
 {
     public static readonly string Repo = FindRepo();
     public static readonly string Files = Environment.GetEnvironmentVariable("SOLVOTEC_SAT") ?? Path.GetFullPath(Path.Combine(Repo, "..", "shared", "sat"));
-    public static readonly string PackagePath = Path.Combine(Repo, "006_SolvoTecAgent", "artifacts", "sat-analysis", "sat-package.json");
+    public static readonly string PackagePath = Path.Combine(Repo, "SolvoTec.Agent", "artifacts", "sat-analysis", "sat-package.json");
     public static readonly SatCatalogs Catalogs = SatCatalogs.FromJson(File.ReadAllText(PackagePath));
     public static readonly SatSchemas Schemas = new(
         new Dictionary<string, byte[]> { ["cfdv40-20261013.xsd"] = Read("sat-cache/cfdv40-20261013.xsd"), ["tdCFDI.xsd"] = Read("sat-cache/tdCFDI.xsd"), ["catCFDI.xsd"] = File.ReadAllBytes(Path.Combine(Repo, "stubs", "sat", "catCFDI.xsd")) },

@@ -132,7 +132,7 @@ public sealed class StandInTests : IDisposable
         using var pac = new FinkokDemoClient(FinkokDemoClient.CreateHttpClient(), credentials);
         var journal = new TestStampJournal(Path.Combine(artifacts, "agent-runtime", "finkok-demo-journal"));
         var rules = new PaymentXmlValidator(Sat.Catalogs);
-        var tools = Path.Combine(Sat.Repo, "006_SolvoTecAgent", "tools");
+        var tools = Path.Combine(Sat.Repo, "SolvoTec.Agent", "tools");
         var payments = new PaymentPipelineProcessor(new PelnotroPaymentReader(Sat.Catalogs), new PaymentReferences(Path.Combine(artifacts, "payment-references"), Sat.Verifier, Sat.Schemas, rules),
             new PaymentXmlService(rules, Sat.Schemas), signing, pac, journal, Stamped, paths, "python3", Path.Combine(tools, "render-payment-pdf.py"));
         var full = new FullPipelineProcessor(reader, new PelnotroDocumentService(reader, validator, drafts), signing, pac, journal, Stamped, paths, "python3",

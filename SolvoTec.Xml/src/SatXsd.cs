@@ -24,7 +24,7 @@ public sealed class SatSchemas
     public const string PackageId = "sat-cfdi40-xsd-2489b5b5-6c58936c-b3b81fe4";
     public static ImmutableArray<SchemaResource> Resources { get; } = [
         new("cfdv40-20261013.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd", "865270E48B3D1D64366305D557F602FB8D6999DD302B52E3B08E1BEC750F4489"),
-        new("catCFDI.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/catalogos/catCFDI.xsd", "BF78C912AAFB9E7F8244B1CE1BAEDB1A9CEBFAE3C650DCE5A7B6DCAED9A76E5B"),
+        new("catCFDI.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/catalogos/catCFDI.xsd", "6F0CD1AE44715823E2E85B8FF7F505C364A8817A2B7F18B039F70D8FB8156AC9"),
         new("tdCFDI.xsd", "http://www.sat.gob.mx/sitio_internet/cfd/tipoDatos/tdCFDI/tdCFDI.xsd", "B3B81FE4017B95D5477F23A32F47E8B0571683CFDDFFF1330508C75E02B504CD")
     ];
     public static ImmutableArray<string> SigningAttributes { get; } = ["Sello", "Certificado", "NoCertificado"];
