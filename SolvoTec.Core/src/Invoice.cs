@@ -1,12 +1,14 @@
 #nullable disable
 
+using System.Text.Json.Serialization;
+
 namespace SolvoTec.Core;
 
     /// <summary>
     /// Reading JSON with a member this record does not declare fails instead of ignoring it. Totals
     /// are kept as strings, so the amount text is compared or parsed by the caller, not here.
     /// </summary>
-    [global::System.Text.Json.Serialization.JsonUnmappedMemberHandling(global::System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow)]
+    [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
     public sealed record ExpectedTotals(
         string SubTotal = default,
         string Descuento = default,
@@ -18,7 +20,7 @@ namespace SolvoTec.Core;
     /// Unknown JSON members are rejected here as well. Fecha, Relacionados, TotalesEsperados and
     /// the trailing text fields may be left out and stay null.
     /// </summary>
-    [global::System.Text.Json.Serialization.JsonUnmappedMemberHandling(global::System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow)]
+    [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
     public sealed record Invoice(
         string Version,
         string TipoDeComprobante,
@@ -28,12 +30,12 @@ namespace SolvoTec.Core;
         string MetodoPago,
         string FormaPago,
         string UsoCfdi,
-        global::SolvoTec.Core.Party Emisor,
-        global::SolvoTec.Core.Party Receptor,
-        global::System.Collections.Generic.List<global::SolvoTec.Core.Concept> Conceptos,
+        Party Emisor,
+        Party Receptor,
+        List<Concept> Conceptos,
         string Fecha = default,
-        global::System.Collections.Generic.List<global::SolvoTec.Core.Related> Relacionados = default,
-        global::SolvoTec.Core.ExpectedTotals TotalesEsperados = default,
+        List<Related> Relacionados = default,
+        ExpectedTotals TotalesEsperados = default,
         string Serie = default,
         string Folio = default,
         string CondicionesDePago = default,

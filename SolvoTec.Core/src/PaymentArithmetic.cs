@@ -75,8 +75,8 @@ public static class PaymentArithmetic
             // 0.00000000005 barely widens the bounds.
             var equivDecimals = hasSameCurrency && rawEquivalence == 1m ? 10 : Decimals(document.Equivalence);
             var exactConverted = rawPaid / rawEquivalence;
-            var upperConverted = exactConverted;
             var lowerConverted = exactConverted;
+            var upperConverted = exactConverted;
             var paid = SatRational.Parse(document.Paid);
             var equiv = SatRational.Parse(document.Equivalence);
             rawTruncated += paid / equiv;
@@ -92,14 +92,14 @@ public static class PaymentArithmetic
                 var truncationHalf = SatRational.Of(Unit(paidDecimals) / 2m);
                 var equivalenceHalf = SatRational.Of(Unit(equivDecimals) / 2m);
                 var epsilon = SatRational.Of(0.0000000000000001m);
-                upperConverted = ((paid - truncationHalf) / (equiv + equivalenceHalf - epsilon)).Quantize(currencyDecimals, 0);
-                lowerConverted = ((paid + truncationHalf - epsilon) / (equiv - equivalenceHalf)).Quantize(currencyDecimals, 1);
+                lowerConverted = ((paid - truncationHalf) / (equiv + equivalenceHalf - epsilon)).Quantize(currencyDecimals, 0);
+                upperConverted = ((paid + truncationHalf - epsilon) / (equiv - equivalenceHalf)).Quantize(currencyDecimals, 1);
             }
 
             exact += exactConverted;
-            lower += upperConverted;
-            upper += lowerConverted;
-            bounds.Add(new PaymentBounds(exactConverted, upperConverted, lowerConverted, paidDecimals, equivDecimals));
+            lower += lowerConverted;
+            upper += upperConverted;
+            bounds.Add(new PaymentBounds(exactConverted, lowerConverted, upperConverted, paidDecimals, equivDecimals));
         }
 
         var truncated = rawTruncated.Quantize(currencyDecimals, 0);

@@ -44,9 +44,9 @@ public static class SatMath
     public static (decimal Low, decimal High) ProductBounds(
         decimal left, string leftText, decimal right, string rightText, int amountScale)
     {
-        decimal lowFactor = left - Unit(Scale(leftText)) / 2m;
-        decimal highFactor = right - Unit(Scale(rightText)) / 2m;
-        decimal product = lowFactor * highFactor;
+        decimal lowLeft = left - Unit(Scale(leftText)) / 2m;
+        decimal lowRight = right - Unit(Scale(rightText)) / 2m;
+        decimal product = lowLeft * lowRight;
         // Subtracting 1e-12 keeps each widened factor just below the next half unit. An input
         // exactly on that rounding edge would have been written with the next literal.
         decimal highProduct = (left + Unit(Scale(leftText)) / 2m - 0.000000000001m)

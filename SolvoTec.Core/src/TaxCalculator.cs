@@ -177,13 +177,13 @@ internal static class TaxCalculator
                 var amount = t.Importe is null ? SatMath.Round(b.Value * rate.Value, 6) : c.Number(t.Importe, p + ".importe");
                 if (amount is not null)
                 {
-                    var output_ = t.Importe ?? SatMath.Format(amount.Value, 6);
-                    var tax = SatMath.TaxBounds(b.Value, t.Base, rate.Value, SatMath.Scale(output_));
+                    var amountText = t.Importe ?? SatMath.Format(amount.Value, 6);
+                    var tax = SatMath.TaxBounds(b.Value, t.Base, rate.Value, SatMath.Scale(amountText));
                     if (amount < tax.Low || amount > tax.High) c.Add("SAT_TAX_AMOUNT", p + ".importe", "Impuesto fuera de límites SAT.", withheld ? "CFDI40186" : "CFDI40180");
                     // Lines are kept only if this entry raised no new issue, and the errors
                     // captured before it are the baseline. A supplied Importe is kept exactly as
                     // written, so its own scale decides the bounds and the line output.
-                    if (c.Errors.Count == before) output.Add(t with { TasaOCuota = SatMath.Format(rate.Value, 6), Importe = output_ });
+                    if (c.Errors.Count == before) output.Add(t with { TasaOCuota = SatMath.Format(rate.Value, 6), Importe = amountText });
                 }
             }
         }
