@@ -37,7 +37,7 @@ public sealed class SwSandboxClient : ISandboxStampClient, IDisposable
     {
         // Redirects are not followed, so a 3xx reaches the caller and is classified instead of
         // being silently chased.
-        var client = new HttpClient(new SocketsHttpHandler
+        return new HttpClient(new SocketsHttpHandler
         {
             AllowAutoRedirect = false,
             UseCookies = false,
@@ -47,7 +47,6 @@ public sealed class SwSandboxClient : ISandboxStampClient, IDisposable
             Timeout = TimeSpan.FromSeconds(60),
             MaxResponseContentBufferSize = 4 * 1024 * 1024
         };
-        return client;
     }
 
     private async Task<string?> Token(CancellationToken ct)
@@ -223,8 +222,8 @@ public sealed class SwSandboxClient : ISandboxStampClient, IDisposable
                     // The page count is derived from totalCount, not trusted from pageCount. For
                     // example, totalCount 120 gives ceil(120/50) = 3 pages.
                     var computedPages = (int)Math.Ceiling(totalCount / (decimal)SearchPageSize);
-                    var records_ = data.GetProperty("records");
-                    var count = records_.GetArrayLength();
+                    var pageRecords = data.GetProperty("records");
+                    var count = pageRecords.GetArrayLength();
                     // Any page whose metadata disagrees with the request, or whose total differs
                     // from page 1, aborts the search, since shifting data could hide or duplicate
                     // records.
@@ -238,7 +237,7 @@ public sealed class SwSandboxClient : ISandboxStampClient, IDisposable
                     // Every page before the last must be full, and the last must hold the
                     // remainder. With 120 records, page 3 must hold 120 - 2*50 = 20.
                     if (count != (page < computedPages ? SearchPageSize : totalCount - (page - 1) * SearchPageSize)) return Case("SW_SEARCH_PAGINATION_UNSTABLE");
-                    foreach (var record in records_.EnumerateArray())
+                    foreach (var record in pageRecords.EnumerateArray())
                     {
                         string? Text(string name) => record.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
                         // Records are matched by seal. A seal match with a different issuer,

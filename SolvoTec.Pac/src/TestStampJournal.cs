@@ -49,7 +49,7 @@ public sealed class TestStampJournal
   // stopped.
   try{using var claim=new FileStream(Path.Combine(root,hash+".claim"),FileMode.CreateNew,FileAccess.Write,FileShare.None);claim.WriteByte(1);claim.Flush(true);}
   catch(IOException) when(File.Exists(Path.Combine(root,hash+".claim")))
-  {var rp=Path.Combine(root,hash+".result.json");return(false,File.Exists(rp)?JsonSerializer.Deserialize<TestStampResult>(File.ReadAllText(rp),JsonOptions)??Unknown(hash,"PAC_OUTCOME_UNKNOWN"):Unknown(hash,"PAC_OUTCOME_UNKNOWN"));}
+  {var resultPath=Path.Combine(root,hash+".result.json");return(false,File.Exists(resultPath)?JsonSerializer.Deserialize<TestStampResult>(File.ReadAllText(resultPath),JsonOptions)??Unknown(hash,"PAC_OUTCOME_UNKNOWN"):Unknown(hash,"PAC_OUTCOME_UNKNOWN"));}
   // The pending result is written before returning true, so a crash during the provider call
   // leaves an unknown outcome on record instead of nothing.
   File.WriteAllText(Path.Combine(root,hash+".submitted.xml"),xml,new System.Text.UTF8Encoding(false));Save(Unknown(hash,"PAC_SUBMISSION_PENDING"));return(true,null);
