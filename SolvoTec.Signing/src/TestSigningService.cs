@@ -77,14 +77,14 @@ public sealed class TestSigningService(DraftXmlService drafts, SatSchemas schema
         // done; the remaining items carry over unchanged.
         var pending = draft.PendingChecks.Where(p => p != "CSD y firma" && !p.StartsWith("Completar Sello", StringComparison.Ordinal)).ToList();
         pending.Add(csd.Info.MaterialOrigin is "external-csd-sandbox" ? "CSD real usado exclusivamente para prueba sandbox; no habilita emisión productiva. LCO/l_RFC y revocación pendientes de PAC." : "CSD público de pruebas: sin validez fiscal productiva; LCO/l_RFC, revocación y timbrado no ejecutados");
-        return new(true, "test-signed-not-stamped", "test-only", true, true, false, true, signed, original, v.ChainSha256, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(signed))), draft.ResourcePackage, "sat-cfdi40-xsd-2489b5b5-6c58936c-b3b81fe4", "sat-cadena40-20260417-b0559b38-915f1660", csd.Info, signedXsd, [], pending);
+        return new(true, "test-signed-not-stamped", "test-only", true, true, false, true, signed, original, v.ChainSha256, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(signed))), draft.ResourcePackage, SatSchemas.PackageId, SatOriginalChain.PackageId, csd.Info, signedXsd, [], pending);
     }
 
     /// <summary>
     /// On rejection, Signed, Stamped and SignatureVerified are all false, no XML or hashes are
     /// returned, and the draft's pending checks are passed through untouched.
     /// </summary>
-    private TestSignedXmlResult Reject(IReadOnlyList<Issue> errors, XsdReport? validation, DraftXmlResult draft) => new(false, "rejected", "test-only", true, false, false, false, null, null, null, null, draft.ResourcePackage, "sat-cfdi40-xsd-2489b5b5-6c58936c-b3b81fe4", "sat-cadena40-20260417-b0559b38-915f1660", csd.Info, validation, errors, draft.PendingChecks);
+    private TestSignedXmlResult Reject(IReadOnlyList<Issue> errors, XsdReport? validation, DraftXmlResult draft) => new(false, "rejected", "test-only", true, false, false, false, null, null, null, null, draft.ResourcePackage, SatSchemas.PackageId, SatOriginalChain.PackageId, csd.Info, validation, errors, draft.PendingChecks);
 }
 
 public sealed record PaymentSignedXml(string Xml, string OriginalChain, string XmlSha256);

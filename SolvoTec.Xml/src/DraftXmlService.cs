@@ -49,10 +49,10 @@ public sealed class DraftXmlService(InvoiceValidator validator, SatSchemas schem
         var pending = data.PendingChecks.Where(p => p != "XML y validación XSD").Append("Completar Sello, Certificado y NoCertificado; repetir XSD oficial completo").ToArray();
         // The hash is uppercase hex over the UTF-8 bytes of exactly this string, so re-serializing
         // the XML changes it.
-        return new(true, "unsigned-draft", "pending", false, false, xml, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(xml))), data.ResourcePackage, "sat-cfdi40-xsd-2489b5b5-6c58936c-b3b81fe4", Array.Empty<Issue>(), report, pending, data.Fix);
+        return new(true, "unsigned-draft", "pending", false, false, xml, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(xml))), data.ResourcePackage, SatSchemas.PackageId, Array.Empty<Issue>(), report, pending, data.Fix);
 
         // Rejections keep the validator's pending checks and fix, and carry a schema report only
         // when the XSD check failed.
-        DraftXmlResult Rejected(IReadOnlyList<Issue> issues, DraftSchemaReport? report = null) => new(false, "rejected", "pending", false, false, null, null, data.ResourcePackage, "sat-cfdi40-xsd-2489b5b5-6c58936c-b3b81fe4", issues, report, data.PendingChecks, data.Fix);
+        DraftXmlResult Rejected(IReadOnlyList<Issue> issues, DraftSchemaReport? report = null) => new(false, "rejected", "pending", false, false, null, null, data.ResourcePackage, SatSchemas.PackageId, issues, report, data.PendingChecks, data.Fix);
     }
 }

@@ -207,7 +207,7 @@ internal static class UnsignedInvoiceWriter
             // Every element is written in the CFDI 4 namespace under the cfdi prefix.
             void Start(string name)
             {
-                writer.WriteStartElement("cfdi", name, "http://www.sat.gob.mx/cfd/4");
+                writer.WriteStartElement("cfdi", name, SatSchemas.CfdiNamespace);
             }
 
             void Attr(string name, string? value)
