@@ -13,20 +13,20 @@ public sealed class GenericInvoiceService(GenericInvoiceReader reader, InvoiceVa
 {
     public async Task<GenericInvoiceProcessing> ProcessAsync(byte[] bytes,string charset,bool generateXml,CancellationToken cancellationToken=default)
     {
-        var active=reader.Read(bytes,charset);
+        var reading=reader.Read(bytes,charset);
         // If reading yields no invoice, validation is skipped and only the reader's own errors are
         // returned.
-        if(active.Invoice==null)return new(false,active,null,active.Errors,null);
-        var validation=await validator.ValidateAsync(active.Invoice,cancellationToken);
+        if(reading.Invoice==null)return new(false,reading,null,reading.Errors,null);
+        var validation=await validator.ValidateAsync(reading.Invoice,cancellationToken);
         // XML is drafted only when requested and validation preliminarily accepted the invoice.
-        var draft=generateXml&&validation.PreliminaryAccepted?drafts.GenerateValidated(active.Invoice,validation):null;
-        var issues=validation.Errors.Select(e=>GenericInvoiceReader.Locate(e,active)).ToList();
+        var draft=generateXml&&validation.PreliminaryAccepted?drafts.GenerateValidated(reading.Invoice,validation):null;
+        var issues=validation.Errors.Select(e=>GenericInvoiceReader.Locate(e,reading)).ToList();
         // Draft errors are added only when generation failed, each located in the source like
         // validation errors.
-        if(draft is not null&&!draft.Generated)issues.AddRange(draft.Errors.Select(e=>GenericInvoiceReader.Locate(e,active)));
+        if(draft is not null&&!draft.Generated)issues.AddRange(draft.Errors.Select(e=>GenericInvoiceReader.Locate(e,reading)));
         // A null draft, when XML was not requested or not attempted, still counts as accepted;
         // only a draft that was attempted and failed rejects the invoice.
-        return new(validation.PreliminaryAccepted&&draft?.Generated!=false,active,validation,issues,draft);
+        return new(validation.PreliminaryAccepted&&draft?.Generated!=false,reading,validation,issues,draft);
     }
 }
 public sealed record GenericOutputPaths(string Txt,string Xml,string Pdf,string Log)

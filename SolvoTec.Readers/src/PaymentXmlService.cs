@@ -79,7 +79,7 @@ new XElement(C+"Conceptos",new XElement(C+"Concepto",A("ClaveProdServ","84111506
             var transfer=new XElement(P+"TrasladoDR",A("BaseDR",N(f.Base)),A("ImpuestoDR","002"),A("TipoFactorDR",f.Factor));if(f.Factor!="Exento")transfer.Add(A("TasaOCuotaDR",f.Rate!),A("ImporteDR",N(f.Tax!.Value)));
             relation.Add(new XElement(P+"ImpuestosDR",new XElement(P+"TrasladosDR",transfer)));pago.Add(relation);
         }
-        var totalesGenerales=new XElement(P+"TrasladosP");
+        var trasladosP=new XElement(P+"TrasladosP");
         // Groups by factor and rate, so each of 16%, 8%, 0% and exempt yields at most one
         // TrasladoP and one pair of totals.
         foreach(var g in fiscal.GroupBy(f=>(f.Factor,f.Rate))){
@@ -92,9 +92,9 @@ new XElement(C+"Conceptos",new XElement(C+"Concepto",A("ClaveProdServ","84111506
             var tax=g.Key.Factor=="Exento"?"Exento":g.Key.Rate switch{"0.160000"=>"16","0.080000"=>"8","0.000000"=>"0",_=>"0"};
             totales.Add(A("TotalTrasladosBaseIVA"+tax,N(PaymentArithmetic.Round(baseP,2),2)));
             if(g.Key.Factor!="Exento"){transfer.Add(A("TasaOCuotaP",g.Key.Rate!),A("ImporteP",N(ivaP)));totales.Add(A("TotalTrasladosImpuestoIVA"+tax,N(PaymentArithmetic.Round(ivaP,2),2)));}
-            totalesGenerales.Add(transfer);
+            trasladosP.Add(transfer);
         }
-        pago.Add(new XElement(P+"ImpuestosP",totalesGenerales));
+        pago.Add(new XElement(P+"ImpuestosP",trasladosP));
         comprobante.Add(new XElement(C+"Complemento",new XElement(P+"Pagos",A("Version","2.0"),totales,pago)));
         using var ms=new MemoryStream();
         // UTF-8 without a byte-order mark and without indentation, so validation sees exactly the

@@ -257,7 +257,7 @@ public sealed class PaymentXmlValidator(SatCatalogs catalogs)
             // BaseDR is parsed once more as raw text for TaxBounds, and the scale of ImporteDR
             // sets the rounding precision. An ImporteDR written with two decimals is therefore
             // bounded at two decimals, and one written with six is bounded at six.
-            if ((decimal?)baseDr is decimal b && b > 0 && rateDr is decimal rd && importeDr is decimal id)
+            if (baseDr is decimal b && b > 0 && rateDr is decimal rd && importeDr is decimal id)
             {
                 (decimal lower, decimal upper) = PaymentArithmetic.TaxBounds(Dv(tax, "BaseDR"), rd, PaymentArithmetic.Decimals(Dv(tax, "ImporteDR")));
                 Check(retained ? "CRP20254" : "CRP20261", id >= lower && id <= upper, tax, "ImporteDR", lower.ToString(Inv)+".."+upper.ToString(Inv), "ImporteDR fuera del límite inferior truncado o superior redondeado hacia arriba.");

@@ -42,10 +42,10 @@ public sealed class PelnotroDocumentService
     {
         // A draft is built only when asked and the invoice passed preliminary checks. Its errors
         // are added only when generation failed.
-        var xml = generateXml && validation.PreliminaryAccepted ? _drafts.GenerateValidated(reading.Invoice!, validation) : null;
+        var draft = generateXml && validation.PreliminaryAccepted ? _drafts.GenerateValidated(reading.Invoice!, validation) : null;
         var errors = validation.Errors.Select(e => Locate(e, reading.Records)).ToList();
-        if (xml is not null && !xml.Generated) errors.AddRange(xml.Errors.Select(e => Locate(e, reading.Records)));
-        return new PelnotroProcessingResult(validation.PreliminaryAccepted, reading, validation, errors, xml);
+        if (draft is not null && !draft.Generated) errors.AddRange(draft.Errors.Select(e => Locate(e, reading.Records)));
+        return new PelnotroProcessingResult(validation.PreliminaryAccepted, reading, validation, errors, draft);
     }
 
     private static PelnotroIssue Locate(Issue issue, IReadOnlyList<PelnotroRow> rows)

@@ -127,7 +127,7 @@ public sealed class PelnotroPaymentReader
         if (state.errors.Count != 0) return state.Result();
 
         PelnotroRow e = first["E"], r = first["R"], x = first["X"], l = first["L"], t = first["T"];
-        state.t1 = t;
+        state.paymentRow = t;
         state.Fixed(e, 16, "P", "tipoDeComprobante");
         state.Fixed(x, 13, "01", "exportacion");
         foreach (var (field, value, path) in new[] { (2, "84111506", "concepto.claveProdServ"), (4, "Pago", "concepto.descripcion"), (7, "ACT", "concepto.claveUnidad"), (8, "1", "concepto.cantidad"), (9, "0", "concepto.valorUnitario"), (10, "0", "concepto.importe"), (15, "01", "concepto.objetoImp") })
@@ -224,7 +224,7 @@ public sealed class PelnotroPaymentReader
         public bool covered;
         public PelnotroPaymentReader reader = null!;
         public DateOnly? catalogDate;
-        public PelnotroRow? t1;
+        public PelnotroRow? paymentRow;
         public string currency = "";
 
         internal PaymentReading Result(PaymentInput? payment = null) => new(
@@ -251,11 +251,11 @@ public sealed class PelnotroPaymentReader
         {
             string value = PelnotroPaymentReader.Cell(row, field);
             // A leading dot is given a zero before the pattern check, so ".5" is accepted as 0.5.
-            string csv = value.StartsWith('.') ? "0" + value : value;
-            if (!Regex.IsMatch(csv, "^[0-9]{1,18}(\\.[0-9]{1," + decimals + "})?$", RegexOptions.CultureInvariant) || !decimal.TryParse(csv, NumberStyles.AllowDecimalPoint, PelnotroPaymentReader.Culture, out decimal number))
+            string normalized = value.StartsWith('.') ? "0" + value : value;
+            if (!Regex.IsMatch(normalized, "^[0-9]{1,18}(\\.[0-9]{1," + decimals + "})?$", RegexOptions.CultureInvariant) || !decimal.TryParse(normalized, NumberStyles.AllowDecimalPoint, PelnotroPaymentReader.Culture, out decimal number))
             {
                 Error("PELNOTRO_PAY_DECIMAL", row, field, path, $"Decimal sin signo ni separadores de miles, hasta {decimals} decimales", "Importe o tipo de cambio inválido; no se corrige ni redondea la entrada.",
-                    Regex.IsMatch(csv, "^[0-9]{1,18}(\\.[0-9]{1,10})?$") && SolvoTec.Core.PaymentArithmetic.Decimals(csv) > decimals
+                    Regex.IsMatch(normalized, "^[0-9]{1,18}(\\.[0-9]{1,10})?$") && SolvoTec.Core.PaymentArithmetic.Decimals(normalized) > decimals
                         ? path switch { var p when p.EndsWith("impSaldoAnt") => "CRP20240", var p when p.EndsWith("impPagado") => "CRP20242", var p when p.EndsWith("impSaldoInsoluto") => "CRP20243", var p when p.EndsWith("monto") => "CRP20219", _ => null } : null);
                 return null;
             }
@@ -283,8 +283,8 @@ public sealed class PelnotroPaymentReader
             return entry;
         }
         /// <summary>
-        /// Without a t1 row, the second argument is always "1" rather than field 2.
+        /// Without the payment (T) row, the second argument is always "1" rather than field 2.
         /// </summary>
-        internal SolvoTec.Core.PaymentAllocation Allocation(PelnotroRow row) => new(PelnotroPaymentReader.Cell(row, 15), t1 is null ? "1" : PelnotroPaymentReader.Cell(row, 2), PelnotroPaymentReader.Cell(row, 1) == currency);
+        internal SolvoTec.Core.PaymentAllocation Allocation(PelnotroRow row) => new(PelnotroPaymentReader.Cell(row, 15), paymentRow is null ? "1" : PelnotroPaymentReader.Cell(row, 2), PelnotroPaymentReader.Cell(row, 1) == currency);
     }
 }

@@ -166,10 +166,10 @@ public sealed class PelnotroTxtReader
         foreach (var row in concepts)
         {
             var total = row.Fields.Count;
-            // Despite its name, this holds the field count without a trailing empty field; 16
-            // means ObjetoImp sits at index 15, otherwise at 16 with customs numbers at 15.
-            var hasIdentificationColumn = row.Fields[^1] == "" ? total - 1 : total;
-            var objectImpIndex = hasIdentificationColumn == 16 ? 15 : 16;
+            // The field count without a trailing empty field; 16 means ObjetoImp sits at index 15,
+            // otherwise at 16 with customs numbers at 15.
+            var fieldCount = row.Fields[^1] == "" ? total - 1 : total;
+            var objectImpIndex = fieldCount == 16 ? 15 : 16;
 
             // Los pedimentos van antes del ObjetoImp y usan una coma como separador.
             List<CustomsInfo>? customs = null;
@@ -201,21 +201,21 @@ public sealed class PelnotroTxtReader
         }
 
         // Keeps only the code before the first hyphen, so "01 - Efectivo" becomes "01".
-        var methodOfPayment = F(r, 25).Split('-', 2)[0].Trim();
-        var discount = N(t, 7);
-        // A zero discount is dropped only when no concept carries a non-exempt transfer tax;
-        // otherwise it stays as given.
+        var paymentForm = F(r, 25).Split('-', 2)[0].Trim();
+        var transferredTaxes = N(t, 7);
+        // A zero total of transferred taxes is dropped only when no concept carries a non-exempt
+        // transfer tax; otherwise it stays as given.
         if (!conceptsModel.Any(c => c?.Impuestos?.Traslados?.Any(tx => tx?.TipoFactor != "Exento") == true) &&
-            decimal.TryParse(discount, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var discountAmount) && discountAmount == 0m)
-            discount = null;
+            decimal.TryParse(transferredTaxes, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var transferredAmount) && transferredAmount == 0m)
+            transferredTaxes = null;
 
         var inv = new Invoice(
             F(x, 9), F(e, 17), F(t, 1), F(x, 13), F(x, 7),
-            F(r, 24), methodOfPayment, F(r, 28),
+            F(r, 24), paymentForm, F(r, 28),
             new Party(F(e, 10), F(e, 1), F(e, 16), null),
             new Party(F(r, 2), F(r, 3), F(r, 29), F(r, 11)),
             conceptsModel, issuedAt, null,
-            new ExpectedTotals(N(t, 6), null, N(t, 11), discount, null),
+            new ExpectedTotals(N(t, 6), null, N(t, 11), transferredTaxes, null),
             F(e, 11), F(e, 12), Empty(F(r, 14)), Empty(N(t, 2)));
 
         return Result(true, inv);
