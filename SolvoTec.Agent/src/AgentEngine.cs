@@ -74,14 +74,14 @@ public sealed class AgentEngine : IDisposable
     private static void AtomicWrite(string path, byte[] bytes)
     {
         AgentPaths.Guard(path);
-        var temporal = path + ".tmp";
-        AgentPaths.Guard(temporal);
-        using (var stream = new FileStream(temporal, FileMode.Create, FileAccess.Write, FileShare.None))
+        var temporary = path + ".tmp";
+        AgentPaths.Guard(temporary);
+        using (var stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None))
         {
             stream.Write(bytes);
             stream.Flush(true);
         }
-        File.Move(temporal, path, true);
+        File.Move(temporary, path, true);
     }
 
     public async Task Cycle(CancellationToken ct)

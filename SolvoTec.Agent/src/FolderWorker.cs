@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 
 namespace SolvoTec.Agent;
 
-public sealed class FolderWorker(AgentEngine engine, AgentPaths paths, Microsoft.Extensions.Logging.ILogger<FolderWorker> logger) : BackgroundService
+public sealed class FolderWorker(AgentEngine engine, AgentPaths paths, ILogger<FolderWorker> logger) : BackgroundService
 {
     /// <summary>
     /// Capacity one with DropWrite merges a burst of watcher events into a single pending wake-up.

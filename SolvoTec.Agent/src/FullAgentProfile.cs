@@ -48,14 +48,14 @@ public sealed class FullSigningRuntime(FullAgentProfile profile, DraftXmlService
         foreach (var (rfc, p) in profile.CsdConfigs)
         {
             AgentPaths.Guard(p); using var doc = JsonDocument.Parse(File.ReadAllBytes(p)); var config = doc.RootElement;
-            string V(string n) => config.GetProperty(n).GetString() ?? throw new InvalidDataException("CSD incompleto.");
-            if (V("environment") != "Finkok-demo" || !config.GetProperty("realCsdDemoEnabled").GetBoolean() || V("expectedRfc") != rfc) throw new InvalidDataException("Ámbito CSD inválido.");
-            foreach (var k in new[] { "certificateFile", "keyFile", "passwordFile" }) AgentPaths.Guard(V(k));
-            using var _ = SatTestCsd.FromExternalForSandbox(File.ReadAllBytes(V("certificateFile")), File.ReadAllBytes(V("keyFile")), File.ReadAllText(V("passwordFile")).Trim(), rfc,
-                V("expectedCertificateSha256"), V("expectedSerial"));
+            string Value(string name) => config.GetProperty(name).GetString() ?? throw new InvalidDataException("CSD incompleto.");
+            if (Value("environment") != "Finkok-demo" || !config.GetProperty("realCsdDemoEnabled").GetBoolean() || Value("expectedRfc") != rfc) throw new InvalidDataException("Ámbito CSD inválido.");
+            foreach (var k in new[] { "certificateFile", "keyFile", "passwordFile" }) AgentPaths.Guard(Value(k));
+            using var csd = SatTestCsd.FromExternalForSandbox(File.ReadAllBytes(Value("certificateFile")), File.ReadAllBytes(Value("keyFile")), File.ReadAllText(Value("passwordFile")).Trim(), rfc,
+                Value("expectedCertificateSha256"), Value("expectedSerial"));
             // Signing itself does not check validity dates; only this method rejects an expired
             // certificate.
-            if (!_.IsValidAt(DateTimeOffset.UtcNow)) throw new InvalidDataException("CSD no vigente.");
+            if (!csd.IsValidAt(DateTimeOffset.UtcNow)) throw new InvalidDataException("CSD no vigente.");
         }
     }
     public void Dispose() { foreach (var c in csds.Values) c.Dispose(); }

@@ -89,7 +89,7 @@ public sealed class FullPipelineProcessor : IAgentProcessor
             if (paymentPipeline is not null) return await paymentPipeline.Process(input, ct);
             if (paymentReader is null)
                 return new("blocked", "PAYMENTS_READER_NOT_CONFIGURED", null);
-            var paymentReading = paymentReader.Read(input, "entrada.txt", (string?)null);
+            var paymentReading = paymentReader.Read(input, "entrada.txt");
             var issues = paymentReading.Errors.Select(e => Map(e, "error"))
                 .Concat(paymentReading.PendingChecks.Select(e => Map(e, "pending")))
                 .Concat((paymentReading.Warnings ?? Array.Empty<PaymentIssue>()).Select(e => Map(e, "warning"))).ToArray();
@@ -244,12 +244,12 @@ public sealed class FullPipelineProcessor : IAgentProcessor
         // A leftover PDF is removed so that the final move below does not collide with it and no
         // stale render remains.
         if (File.Exists(pdf)) File.Delete(pdf);
-        var optionalStamp = new PelnotroProcessingResult(true, reading, null, Array.Empty<PelnotroIssue>(), null);
+        var processing = new PelnotroProcessingResult(true, reading, null, Array.Empty<PelnotroIssue>(), null);
         var render = new
         {
             Branch = branch!, Client = client, Document = document, Provider = "Finkok-demo",
             Assets = Path.Combine(paths.Artifacts, "renderer-assets", "pelnotro"), Xml = returned,
-            Processing = optionalStamp, Verification = stampVerification, SourceHash = sourceHash
+            Processing = processing, Verification = stampVerification, SourceHash = sourceHash
         };
         var renderPath = Path.Combine(folder, "render-input.json"); Write(renderPath, JsonSerializer.Serialize(render, Json));
         using var process = new Process { StartInfo = new(python) { UseShellExecute = false, CreateNoWindow = true,

@@ -17,7 +17,7 @@ var artifacts=builder.Configuration["Agent:ArtifactsRoot"]
 var effectiveMode=builder.Configuration["Agent:Mode"];
 // AwaitingReader is not FinkokDemoFull, so it gets the draft processor but swaps the folder worker
 // for AwaitingReaderWorker.
-var paymentReaderMode=builder.Configuration["Agent:Mode"]=="AwaitingReader";
+var awaitingReaderMode=effectiveMode=="AwaitingReader";
 // A missing mode is allowed and falls through to draft; any other unlisted value stops startup.
 if(effectiveMode is not null and not ("Draft" or "FinkokDemoFull" or "AwaitingReader"))throw new InvalidDataException("Modo de agente no admitido; producción deshabilitada.");
 var paths=new AgentPaths(builder.Configuration["Agent:Root"]
@@ -58,17 +58,14 @@ if(effectiveMode == "FinkokDemoFull")
  var fullProfile=JsonSerializer.Deserialize<FullAgentProfile>(File.ReadAllText(profilePath),new JsonSerializerOptions(JsonSerializerDefaults.Web))
   ?? throw new InvalidDataException("Perfil vacío.");
  // Only this exact provider and endpoint are accepted; any other profile stops startup.
- if(!fullProfile.Enabled || fullProfile.Provider!="Finkok-demo" || fullProfile.Endpoint!="https://demo-facturacion.finkok.com/servicios/soap/stamp")
+ if(!fullProfile.Enabled || fullProfile.Provider!="Finkok-demo" || fullProfile.Endpoint!=FinkokDemoClient.Endpoint)
   throw new InvalidDataException("Únicamente Finkok demo habilitado.");
  AgentPaths.Guard(fullProfile.CredentialsPath);
  var credentials=JsonSerializer.Deserialize<FinkokCredentials>(File.ReadAllText(fullProfile.CredentialsPath),new JsonSerializerOptions(JsonSerializerDefaults.Web))
   ?? throw new InvalidDataException("Accesos Finkok ausentes.");
  var xsltRoot=Path.Combine(paths.Artifacts,"sat-xslt");
  var xsltManifestBytes=File.ReadAllBytes(Path.Combine(xsltRoot,"manifest.json"));
- // Convert.ToHexString returns uppercase and the comparison below is case-sensitive, so this
- // constant must stay uppercase.
- const string XsltManifestHash="933FBBA7922FCA53DAE273CA67D53AFC4B7CDA530D4C3E318284EC4E229B7470";
- if(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(xsltManifestBytes))!=XsltManifestHash)throw new InvalidDataException("Manifiesto XSLT alterado.");
+ if(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(xsltManifestBytes))!=SatOriginalChain.ManifestSha256)throw new InvalidDataException("Manifiesto XSLT alterado.");
  using var xsltManifest=JsonDocument.Parse(xsltManifestBytes);
  // Entries are keyed by URL, and a duplicate URL makes ToDictionary throw.
  var xsltFiles=xsltManifest.RootElement.GetProperty("files").EnumerateArray().ToDictionary(f=>f.GetProperty("url").GetString()!,f=>File.ReadAllBytes(Path.Combine(xsltRoot,f.GetProperty("file").GetString()!)));
@@ -103,7 +100,7 @@ builder.Services.AddSingleton<AgentEngine>();
 // runs none.
 if(!once&&!preflight)
 {
- if(paymentReaderMode)builder.Services.AddHostedService<AwaitingReaderWorker>();
+ if(awaitingReaderMode)builder.Services.AddHostedService<AwaitingReaderWorker>();
  else builder.Services.AddHostedService<FolderWorker>();
 }
 using var host=builder.Build();
@@ -117,7 +114,7 @@ if(preflight)
 if(once)
 {
  // A single cycle is refused in reader-awaiting mode before any TXT is touched.
- if(paymentReaderMode)throw new InvalidOperationException("No hay lector de cliente habilitado; no se consumen TXT.");
+ if(awaitingReaderMode)throw new InvalidOperationException("No hay lector de cliente habilitado; no se consumen TXT.");
  await host.Services.GetRequiredService<AgentEngine>().Cycle(CancellationToken.None);
 }
 else await host.RunAsync();
