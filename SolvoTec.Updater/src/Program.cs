@@ -11,8 +11,7 @@ internal class Program
   private static async Task Main(string[] args)
   {
     if (args.Length == 0) throw new ArgumentException("Usar keygen, publish o run");
-    if (args[0] == "--version") { Console.WriteLine("1.0.0"); return; }
-    var j = ReleaseSecurity.Json;
+    if (args[0] == "--version") { Console.WriteLine(ReleaseSecurity.UpdaterVersion); return; }
     if (args[0] == "keygen")
     {
       // Refuses to overwrite an existing key pair, so a published public key is never silently
@@ -52,7 +51,7 @@ internal class Program
           files.Add(new ReleaseFile(relative, new FileInfo(file).Length, ReleaseSecurity.FileHash(file)));
           System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(archive, file, relative, System.IO.Compression.CompressionLevel.Fastest);
         }
-      var release = new Release("Norvale.SolvoTec.Demo", version, "demo", "1.0.0", new Uri(feed.AbsoluteUri.TrimEnd('/') + "/" + package).AbsoluteUri, new FileInfo(packagePath).Length, ReleaseSecurity.FileHash(packagePath), DateTimeOffset.UtcNow, files);
+      var release = new Release(ReleaseSecurity.Product, version, "demo", ReleaseSecurity.UpdaterVersion, new Uri(feed.AbsoluteUri.TrimEnd('/') + "/" + package).AbsoluteUri, new FileInfo(packagePath).Length, ReleaseSecurity.FileHash(packagePath), DateTimeOffset.UtcNow, files);
       var password = Environment.GetEnvironmentVariable("CONECTA_RELEASE_KEY_PASSWORD") ?? throw new InvalidOperationException("Falta contraseña de firma");
       var envelope = ReleaseSecurity.Sign(release, File.ReadAllText(args[4]), password);
       var feedPath = Path.Combine(output, "latest.json");
@@ -60,7 +59,7 @@ internal class Program
       // the old or the new feed, never a partial one.
       File.WriteAllText(feedPath + ".tmp", envelope);
       File.Move(feedPath + ".tmp", feedPath, true);
-      Console.WriteLine(JsonSerializer.Serialize(new { release.Version, release.PackageBytes, release.PackageSha256, files = files.Count, feed = feedPath }, j));
+      Console.WriteLine(JsonSerializer.Serialize(new { release.Version, release.PackageBytes, release.PackageSha256, files = files.Count, feed = feedPath }, ReleaseSecurity.Json));
       return;
     }
     if (args[0] != "run") throw new ArgumentException("Acción no admitida");
@@ -71,7 +70,7 @@ internal class Program
     // updater at another configuration.
     if (!OperatingSystem.IsWindows() || Path.GetFullPath(args[1]) != expectedConfig) throw new InvalidOperationException("Configuración de actualizaciones no reconocida");
     ReleaseSecurity.NoLinks(expectedProgram); ReleaseSecurity.NoLinks(expectedData); ReleaseSecurity.NoLinks(expectedConfig);
-    var config = JsonSerializer.Deserialize<UpdateConfig>(File.ReadAllBytes(expectedConfig), j)!;
+    var config = JsonSerializer.Deserialize<UpdateConfig>(File.ReadAllBytes(expectedConfig), ReleaseSecurity.Json)!;
     var updates = Path.Combine(expectedData, "updates");
     ReleaseSecurity.NoLinks(updates);
     Directory.CreateDirectory(updates);

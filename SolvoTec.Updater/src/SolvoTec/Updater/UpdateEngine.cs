@@ -20,7 +20,7 @@ public sealed class UpdateEngine {
  /// Paths starting "program/" map under the program root and all others under the data root, with
  /// the first segment stripped. The resolved path must stay strictly inside that root.
  /// </summary>
- string Target(string relative){ReleaseSecurity.SafeRelative(relative);var base1=relative.StartsWith("program/",StringComparison.Ordinal)?program:data;var suffix=relative[(relative.IndexOf('/')+1)..];var target=Path.GetFullPath(Path.Combine(base1,suffix));if(!target.StartsWith(Path.GetFullPath(base1)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new IOException("UPDATE_TARGET_ESCAPE");ReleaseSecurity.NoLinks(target);return target;}
+ string Target(string relative){ReleaseSecurity.SafeRelative(relative);var targetRoot=relative.StartsWith("program/",StringComparison.Ordinal)?program:data;var suffix=relative[(relative.IndexOf('/')+1)..];var target=Path.GetFullPath(Path.Combine(targetRoot,suffix));if(!target.StartsWith(Path.GetFullPath(targetRoot)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new IOException("UPDATE_TARGET_ESCAPE");ReleaseSecurity.NoLinks(target);return target;}
  /// <summary>
  /// The transaction id must be a 32-digit hex GUID so it cannot steer the backup folder outside the
  /// update root.
