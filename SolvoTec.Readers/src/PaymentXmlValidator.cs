@@ -266,12 +266,12 @@ public sealed class PaymentXmlValidator(SatCatalogs catalogs)
 
         internal void Summary(XElement node, string attribute, decimal expected, string code)
         {
-            decimal? separate = D(node, attribute);
+            decimal? stated = D(node, attribute);
             checkedRules.Add(code);
             // The comparison is exact equality against the six-decimal sum, so a summary that
             // differs only in a trailing rounding digit still fails. The code is recorded as
             // checked even when D could not parse the attribute.
-            if (separate == expected) return;
+            if (stated == expected) return;
             Check(code, false, node, attribute, expected.ToString(Inv),
                 "Resumen distinto de la suma exacta de cada importeDR dividido por su EquivalenciaDR, redondeada una sola vez a seis decimales (precisión máxima t_Importe).");
         }

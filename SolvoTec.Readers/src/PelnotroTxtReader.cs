@@ -152,7 +152,7 @@ public sealed class PelnotroTxtReader
         // destino confirmado. Su valor no nulo se rechaza; no se cambia
         // silenciosamente la intención del archivo.
         foreach (var index in new[] { 4, 5, 9, 10 })
-            if (F(t, index) != "" && (!decimal.TryParse(F(t, index), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var nonZeroAmount) || nonZeroAmount != 0m))
+            if (F(t, index) != "" && (!decimal.TryParse(F(t, index), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var amount) || amount != 0m))
                 Error("PELNOTRO_TOTAL_FIELD_UNSUPPORTED", "Campo global no nulo con significado o distribución pendiente de confirmar; no se ignora.", t, index);
 
         foreach (var index in new[] { 10, 11, 12 })

@@ -10,8 +10,8 @@ static class Program
         {
             // Each option's value is the argument after it; an option given last without a value
             // is treated as absent.
-            var argIndex = Array.IndexOf(args, "--artifacts-root");
-            var artifactsRoot = argIndex >= 0 && argIndex + 1 < args.Length ? args[argIndex + 1] : null;
+            var rootIndex = Array.IndexOf(args, "--artifacts-root");
+            var artifactsRoot = rootIndex >= 0 && rootIndex + 1 < args.Length ? args[rootIndex + 1] : null;
             var checkIndex = Array.IndexOf(args, "--self-check");
             if (checkIndex >= 0 && checkIndex + 1 < args.Length)
             {
